@@ -91,7 +91,7 @@ namespace ChanAlert.App
         }
 
         /// <summary>页面管理器使用的构造。</summary>
-        public ChartForm(string code, string name, AppConfig cfg, Period? force)
+        public ChartForm(string code, string name, AppConfig cfg, Period? force = null)
         {
             UiKit.EscClose(this); UiKit.ClampToScreen(this);
             var state = new StockState();

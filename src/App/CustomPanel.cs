@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows.Forms;
 using ChanAlert.Core;
 using ChanAlert.Data;
-using ChanAlert.Engine;
 
 namespace ChanAlert.App
 {

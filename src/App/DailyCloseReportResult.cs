@@ -1,7 +1,6 @@
 using System;
 using ChanAlert.Core;
 using ChanAlert.Data;
-using ChanAlert.Engine;
 
 namespace ChanAlert.App
 {

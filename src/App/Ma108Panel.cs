@@ -440,28 +440,6 @@ namespace ChanAlert.App
             TdxJumpFromItem(code);
         }
 
-        private void TdxJumpFromItem(string code)
-        {
-            if (string.IsNullOrEmpty(code)) return;
-            // The jump runs off the UI thread. An empty error string means success and shows no
-            // message box. An exception is turned into an error string.
-            System.Threading.Thread th = new System.Threading.Thread(delegate()
-            {
-                string err = "";
-                try { err = TdxActivator.Jump(_cfg, code); }
-                catch (Exception ex) { err = "联通通达信时出错：" + ex.Message; }
-                try
-                {
-                    BeginInvoke((Action)(delegate()
-                    {
-                        if (err.Length > 0)
-                            MessageBox.Show(this, err, "通达信联动", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    }));
-                }
-                catch { }
-            });
-            th.IsBackground = true;
-            th.Start();
-        }
+        private void TdxJumpFromItem(string code) { ScanPanel.TdxJump(this, _cfg, code); }
     }
 }

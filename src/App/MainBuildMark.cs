@@ -1,7 +1,6 @@
 using System;
 
 using ChanAlert.Data;
-using ChanAlert.Strategy;
 
 namespace ChanAlert.App
 {

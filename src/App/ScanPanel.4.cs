@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using ChanAlert.Core;
-using ChanAlert.Cache;
 using ChanAlert.Data;
-using ChanAlert.Theme;
 using ChanAlert.Scan;
-using ChanAlert.Signal;
 
 namespace ChanAlert.App
 {

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Text;
 using ChanAlert.Core;
 using ChanAlert.Data;
-using ChanAlert.Chart;
 using ChanAlert.Scan;
 
 namespace ChanAlert.App

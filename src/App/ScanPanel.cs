@@ -7,8 +7,6 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 using ChanAlert.Core;
 using ChanAlert.Data;
-using ChanAlert.Ma108;
-using ChanAlert.Monitor;
 using ChanAlert.Scan;
 
 namespace ChanAlert.App

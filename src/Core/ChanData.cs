@@ -1,6 +1,19 @@
 using System;
 
 namespace ChanAlert.Core {
+    /// <summary>买卖点信号；编号与 Legacy2551.SignalKind 一一对应（桥接按编号互转），LeiBuy3/LeiSell3 只在 Core 里有。</summary>
+    public enum SignalKind {
+        None = 0,
+        Buy1 = 1, Buy2 = 2, Buy3 = 3,
+        Sell1 = 4, Sell2 = 5, Sell3 = 6,
+        BottomDiv = 7, TopDiv = 8,
+        LeiBuy2 = 9, LeiSell2 = 10,
+        MainBuild = 11, MainFundIn = 12, BottomCatch = 13,
+        LeiBuy3 = 14, LeiSell3 = 15
+    }
+
+    public enum FxType { Top, Bottom, None }
+
     public class Bar {
         public DateTime Time;
         public double Open, High, Low, Close, Volume, Amount;

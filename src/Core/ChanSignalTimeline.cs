@@ -39,7 +39,7 @@ namespace ChanAlert.Core
         }
         static List<Signal> All(ChanResult r)
         {
-            var list=r.AllSignals();
+            var list=r.AllSignals(0);
             list.AddRange(r.SignalObservations);
             list.AddRange(LeiSig.CalcAll(r,false,r.Code,r.PeriodName));
             list.AddRange(LeiSig.CalcAll(r,true,r.Code,r.PeriodName));

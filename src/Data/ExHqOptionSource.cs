@@ -24,8 +24,20 @@ namespace ChanAlert.Data
         const int Port = 7727;
         const int TimeoutMs = 6000;
 
+        // 自定义站点（可写 host:port，分号/逗号分隔），非空时代替内置站点
+        public static string CustomHosts = "";
+        static string[] ExHosts
+        {
+            get
+            {
+                string[] c = (CustomHosts ?? "").Split(new char[] { ';', ',', ' ', '\t', '\r', '\n' },
+                    StringSplitOptions.RemoveEmptyEntries);
+                return c.Length > 0 ? c : FixedHosts;
+            }
+        }
+
         // 扩展行情站点
-        static readonly string[] ExHosts = {
+        static readonly string[] FixedHosts = {
             "116.205.143.214",
             "150.158.9.199",
             "120.25.218.6",
@@ -86,7 +98,15 @@ namespace ChanAlert.Data
             try
             {
                 c.Tcp = new TcpClient();
-                var ar = c.Tcp.BeginConnect(host, Port, null, null);
+                string addr = host;
+                int port = Port, colon = host.IndexOf(':');
+                if (colon > 0)
+                {
+                    int p;
+                    if (int.TryParse(host.Substring(colon + 1), out p)) port = p;
+                    addr = host.Substring(0, colon);
+                }
+                var ar = c.Tcp.BeginConnect(addr, port, null, null);
                 // This is a 3-second connect timeout, separate from the 4-second wait for the
                 // handshake reply and the 6-second wait for each later reply.
                 if (!ar.AsyncWaitHandle.WaitOne(3000) || !c.Tcp.Connected)

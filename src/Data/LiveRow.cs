@@ -1,5 +1,4 @@
 using System;
-using ChanAlert.Indicators;
 
 namespace ChanAlert.Data
 {

@@ -1241,11 +1241,13 @@ namespace ChanAlert.Data
         // 资金流：独立连接池与主站
         // ================================================================
 
-        private static readonly string[] MoneyHosts = new string[]
+        private static readonly string[] FixedMoneyHosts = new string[]
         {
             "180.153.18.170", "58.34.106.207", "116.128.207.164",
             "120.253.221.207", "202.108.254.67", "115.238.56.198"
         };
+        /// <summary>设了 CustomHosts 时资金池也只连它，不再带内置站点。</summary>
+        private static string[] MoneyHosts { get { return (CustomHosts ?? "").Trim().Length > 0 ? Hosts() : FixedMoneyHosts; } }
         private static readonly Slot[] MoneySlots = new Slot[]
         {
             new Slot(), new Slot(), new Slot(), new Slot(), new Slot(), new Slot()
@@ -1389,7 +1391,16 @@ namespace ChanAlert.Data
             TcpClient tcp = new TcpClient();
             try
             {
-                IAsyncResult ar = tcp.BeginConnect(host, PORT, null, null);
+                // 主站可写成 host:port，与 Connect 相同。
+                string addr = host;
+                int port = PORT, colon = host.IndexOf(':');
+                if (colon > 0)
+                {
+                    int p;
+                    if (int.TryParse(host.Substring(colon + 1), out p)) port = p;
+                    addr = host.Substring(0, colon);
+                }
+                IAsyncResult ar = tcp.BeginConnect(addr, port, null, null);
                 // The wait handle is disposed here. An unfinished connect is abandoned by closing
                 // tcp in the catch.
                 using (WaitHandle wait = ar.AsyncWaitHandle)

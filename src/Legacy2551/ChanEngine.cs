@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ChanAlert.Core.Indicators;
 
 namespace ChanAlert.Legacy2551 {
     public class ChanEngine {
@@ -78,7 +77,7 @@ namespace ChanAlert.Legacy2551 {
             var closes = new double[bars.Count];
             for (int i = 0; i < bars.Count; i++) closes[i] = bars[i].Close;
             double[] dif, dea, mac;
-            Macd.Calc(closes, Cfg.MacdFast, Cfg.MacdSlow, Cfg.MacdSignal, out dif, out dea, out mac);
+            ChanAlert.Core.Indicators.Macd(closes, Cfg.MacdFast, Cfg.MacdSlow, Cfg.MacdSignal, out dif, out dea, out mac);
             r.Dif = dif; r.Dea = dea; r.Macd = mac;
         }
 
@@ -247,7 +246,7 @@ namespace ChanAlert.Legacy2551 {
                 if (a.Dir < 0) {
                     // 向下笔背驰：当前下跌更弱，且 c.EndPrice 须低于 a.EndPrice（创新低）
                     if (c.EndPrice >= a.EndPrice) continue;
-                    AddSignal(sig, r, isDuan, SignalKind.DivergeBuy, c.EndTime, c.EndPrice,
+                    AddSignal(sig, r, isDuan, SignalKind.BottomDiv, c.EndTime, c.EndPrice,
                         usePower
                             ? "底背驰 力度" + pa.ToString("F1") + "→" + pc.ToString("F1") + "(" + (pc/pa).ToString("P1") + ")"
                             : "底背驰 斜率" + Slope(a).ToString("F2") + "→" + Slope(c).ToString("F2"), -1, usePower ? pc / pa : -1);

@@ -415,6 +415,12 @@ namespace ChanAlert.Scan
         {
             return One(code, eng, wantBuy1, wantBuy2, wantBuy3, false, false, withinBars, from, shortMarks, marketDay);
         }
+        /// <summary>盯盘轮用：不记来源、不记短K。</summary>
+        public static Hit One(string code, ChanEngine eng, bool wantBuy1, bool wantBuy2, bool wantBuy3, bool wantBottomDiv, bool wantLeiBuy2,
+            int withinBars)
+        {
+            return One(code, eng, wantBuy1, wantBuy2, wantBuy3, wantBottomDiv, wantLeiBuy2, withinBars, "", null);
+        }
         public static Hit One(string code, ChanEngine eng, bool wantBuy1, bool wantBuy2, bool wantBuy3, bool wantBottomDiv, bool wantLeiBuy2,
             int withinBars, string from, Dictionary<string, ShortMark> shortMarks)
         {
@@ -429,7 +435,7 @@ namespace ChanAlert.Scan
         {
             // Only stocks are evaluated. Other instrument kinds return null and are not recorded
             // as short.
-            if (Instrument.KindOf(code) != InstrumentKind.Stock) return null;
+            if (Instrument.KindOf(code) != MarketKind.AShare) return null;
             List<Bar> bars = null;
             try { bars = MarketData.GetKline(code, Period.Day, Periods.DefaultLimit(Period.Day)); } catch { }
             // A fetch that fails or returns fewer than BarFloor (60) bars is recorded with the

@@ -24,6 +24,7 @@ namespace ChanAlert.Scan
             public Ma108Scan.Hit Hit;
             public DateTime Cutoff, ScannedAt;
             public double Reference, VolumeRatio;
+            public double PrevClose;             // 交易所昨收（0 = 未知）
             public bool Eligible;
             public string Reason = "";
         }
@@ -85,7 +86,7 @@ namespace ChanAlert.Scan
             hit.Name = name;
             // The reference is the partial close divided by factor, which puts it on the same
             // price basis as exchangePrevClose before the limit-price comparisons.
-            var row = new Row { Hit = hit, Cutoff = cutoff, ScannedAt = scannedAt, Reference = partial.Close / factor };
+            var row = new Row { Hit = hit, Cutoff = cutoff, ScannedAt = scannedAt, Reference = partial.Close / factor, PrevClose = exchangePrevClose };
             // With fewer than five prior bars, the available ones are averaged instead; a zero
             // average gives a ratio of 0, which fails the volume rule.
             double baseVol = previous.Skip(Math.Max(0, previous.Count - 5)).Average(b => b.Volume);
@@ -132,6 +133,12 @@ namespace ChanAlert.Scan
                 r.Cached = true; return r;
             }
             catch (Exception ex) { ErrLog.Note("Ma108Tail.Cache", ex); return null; }
+        }
+
+        /// <summary>面板用的入口：全市场尾盘筛选，不逐条回调。threads 不改变工作线程数（Run 固定最多 8 个）。</summary>
+        public static Result Scan(int days, Action<string> log, ChanSelectScan.Stop stop, bool force, int threads)
+        {
+            return Run(days, stop, log, force, null);
         }
 
         public static Result Run(int days, ChanSelectScan.Stop stop, Action<string> log, bool force, Action<Row> onHit)

@@ -7,7 +7,7 @@ namespace ChanAlert.Data
 {
     // 最小 JSON 读取器（自写一个够用的）：数组/对象/字符串/数字/布尔。
     // 取不到就返回一个“空节点”而不是抛异常。
-    public class JsonValue
+    public class Js
     {
         /// <summary>
         /// Every node carries all payload fields; only the one matching Kind is meaningful, and the
@@ -18,20 +18,20 @@ namespace ChanAlert.Data
         public bool BoolVal;
         public double NumVal;
         public string StrVal = "";
-        public List<JsonValue> Arr = new List<JsonValue>();
-        public Dictionary<string, JsonValue> Obj = new Dictionary<string, JsonValue>();
+        public List<Js> Arr = new List<Js>();
+        public Dictionary<string, Js> Obj = new Dictionary<string, Js>();
 
-        public JsonValue this[string key]
+        public Js this[string key]
         {
             get
             {
-                JsonValue v;
+                Js v;
                 // A missing key or a non-object returns a fresh empty node, so chains like
                 // v["a"]["b"][0] never throw. Writing to that node does not reach the parent.
-                return (Kind == JsonKind.Obj && Obj.TryGetValue(key, out v)) ? v : new JsonValue();
+                return (Kind == JsonKind.Obj && Obj.TryGetValue(key, out v)) ? v : new Js();
             }
         }
-        public JsonValue this[int i] { get { return (Kind == JsonKind.Arr && i >= 0 && i < Arr.Count) ? Arr[i] : new JsonValue(); } }
+        public Js this[int i] { get { return (Kind == JsonKind.Arr && i >= 0 && i < Arr.Count) ? Arr[i] : new Js(); } }
         public int Count { get { return Kind == JsonKind.Arr ? Arr.Count : Kind == JsonKind.Obj ? Obj.Count : 0; } }
         public bool Exists { get { return Kind != JsonKind.Null; } }
         public bool IsArr { get { return Kind == JsonKind.Arr; } }
@@ -58,13 +58,13 @@ namespace ChanAlert.Data
         public int AsInt() { return (int)Math.Round(AsDouble()); }
 
         // ============================ 解析 ============================
-        public static JsonValue Parse(string text)
+        public static Js Parse(string text)
         {
-            if (string.IsNullOrEmpty(text)) return new JsonValue();
+            if (string.IsNullOrEmpty(text)) return new Js();
             // Any exception yields an empty node, so malformed input looks the same as JSON null.
             // Text after the first complete value is ignored.
             try { var p = new Parser(text); var v = p.Value(); return v; }
-            catch { return new JsonValue(); }
+            catch { return new Js(); }
         }
 
         private class Parser
@@ -72,22 +72,22 @@ namespace ChanAlert.Data
             private string s; private int i;
             public Parser(string t) { s = t; i = 0; }
             private void Ws() { while (i < s.Length && (s[i] == ' ' || s[i] == '\t' || s[i] == '\r' || s[i] == '\n')) i++; }
-            public JsonValue Value()
+            public Js Value()
             {
                 Ws();
-                if (i >= s.Length) return new JsonValue();
+                if (i >= s.Length) return new Js();
                 char c = s[i];
                 if (c == '{') return Obj();
                 if (c == '[') return Arr();
-                if (c == '"') return new JsonValue { Kind = JsonKind.Str, StrVal = Str() };
+                if (c == '"') return new Js { Kind = JsonKind.Str, StrVal = Str() };
                 if (c == 't' || c == 'f') return Bool();
                 // Skips four characters as if they were "null" without checking them.
-                if (c == 'n') { i += 4; return new JsonValue(); }
+                if (c == 'n') { i += 4; return new Js(); }
                 return Num();
             }
-            private JsonValue Obj()
+            private Js Obj()
             {
-                var j = new JsonValue(); j.Kind = JsonKind.Obj; i++; // {
+                var j = new Js(); j.Kind = JsonKind.Obj; i++; // {
                 while (true)
                 {
                     Ws(); if (i >= s.Length) break;
@@ -98,15 +98,15 @@ namespace ChanAlert.Data
                     if (s[i] != '"') { i++; continue; }
                     string k = Str(); Ws();
                     if (i < s.Length && s[i] == ':') i++;
-                    JsonValue v = Value();
+                    Js v = Value();
                     // If a key repeats, the last value wins.
                     j.Obj[k] = v;
                 }
                 return j;
             }
-            private JsonValue Arr()
+            private Js Arr()
             {
-                var j = new JsonValue(); j.Kind = JsonKind.Arr; i++; // [
+                var j = new Js(); j.Kind = JsonKind.Arr; i++; // [
                 while (true)
                 {
                     Ws(); if (i >= s.Length) break;
@@ -116,17 +116,17 @@ namespace ChanAlert.Data
                 }
                 return j;
             }
-            private JsonValue Bool()
+            private Js Bool()
             {
-                var j = new JsonValue(); j.Kind = JsonKind.Bool;
+                var j = new Js(); j.Kind = JsonKind.Bool;
                 if (s[i] == 't') { j.BoolVal = true; i += 4; } else { j.BoolVal = false; i += 5; }
                 return j;
             }
-            private JsonValue Num()
+            private Js Num()
             {
                 int st = i;
                 while (i < s.Length) { char c = s[i]; if ((c >= '0' && c <= '9') || c == '-' || c == '+' || c == '.' || c == 'e' || c == 'E') i++; else break; }
-                var j = new JsonValue(); j.Kind = JsonKind.Num;
+                var j = new Js(); j.Kind = JsonKind.Num;
                 double v;
                 // A token that fails to parse still becomes a Num node with value 0.
                 if (double.TryParse(s.Substring(st, i - st), NumberStyles.Any, CultureInfo.InvariantCulture, out v)) j.NumVal = v;
