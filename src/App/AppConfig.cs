@@ -119,6 +119,9 @@ namespace ChanAlert.App
             if (c.Items == null) c.Items = new List<WatchItem>();
             c.ConfigPath = path;
             if (string.IsNullOrEmpty(c.LogPath)) c.LogPath = Path.Combine(BaseDir(), "signals.csv");
+            // 通达信行情/资金池与扩展行情指向设置里的主机（空 = 内置服务器表）
+            Tdx7709.CustomHosts = c.TdxHosts;
+            ExHqOptionSource.CustomHosts = c.ExHqHosts;
             return c;
         }
 

@@ -23,6 +23,9 @@ namespace ChanAlert.App {
             if (_lvCp != null && IsTabActive(_lvCp)) return _lvCp;
             if (_lvSu != null && IsTabActive(_lvSu)) return _lvSu;
             if (_lvWs != null && IsTabActive(_lvWs)) return _lvWs;
+            if (_lvMa108 != null && IsTabActive(_lvMa108)) return _lvMa108;
+            if (_lvDip != null && IsTabActive(_lvDip)) return _lvDip;
+            if (_lvPt != null && IsTabActive(_lvPt)) return _lvPt;
             return null;
         }
 

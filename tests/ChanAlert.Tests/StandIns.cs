@@ -1,33 +1,27 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
+using ChanAlert.App;
 using Xunit;
 
 namespace ChanAlert.Tests
 {
     /// <summary>
-    /// Starts the stand-ins from stubs/ on loopback once for the whole run and points the program's data
-    /// folder (CHANALERT_HOME) at a fresh temp folder holding auth.ini.
+    /// Starts the stand-ins of stubs/ (start.sh) on loopback once for the whole run, with the program's data
+    /// folder (CHANALERT_HOME) in a fresh temp folder: start.sh writes auth.ini and the 通达信 host settings there.
     /// </summary>
     public sealed class StandIns : IDisposable
     {
         public readonly string Home;
-        public readonly int LicencePort;
-        readonly Process _licence;
+        public readonly AppConfig Cfg;
 
         public StandIns()
         {
             Home = Path.Combine(Path.GetTempPath(), "chanalert-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("CHANALERT_HOME", Home);
-            LicencePort = FreePort();
-            _licence = StartPy("licence_server.py", LicencePort.ToString());
-            File.WriteAllText(Path.Combine(Home, "auth.ini"),
-                "url=http://127.0.0.1:" + LicencePort + "/Verifyfile/api.php\napp_key=local-standin\n");
-            WaitPort(LicencePort);
+            Sh("start.sh", "\"" + Home + "\"");
+            Cfg = AppConfig.Load();
         }
 
         public static string RepoRoot()
@@ -37,35 +31,14 @@ namespace ChanAlert.Tests
             return d;
         }
 
-        static Process StartPy(string script, string args)
+        static void Sh(string script, string args)
         {
-            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(RepoRoot(), "stubs", script) + "\" " + args)
+            var psi = new ProcessStartInfo("sh", "\"" + Path.Combine(RepoRoot(), "stubs", script) + "\" " + args)
             { UseShellExecute = false, CreateNoWindow = true };
-            return Process.Start(psi);
+            using (var p = Process.Start(psi)) p.WaitForExit(120000);
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int p = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return p;
-        }
-
-        static void WaitPort(int port)
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                try { using (var c = new TcpClient()) { c.Connect(IPAddress.Loopback, port); return; } }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
-        }
-
-        public void Dispose()
-        {
-            try { _licence.Kill(); } catch { }
-        }
+        public void Dispose() { Sh("stop.sh", ""); }
     }
 
     [CollectionDefinition("standins")]
