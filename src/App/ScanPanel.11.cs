@@ -462,29 +462,8 @@ namespace ChanAlert.App {
         private void CpAppendRow(ChanPickScan.Hit h) {
             try {
                 if (_lvCp == null || h == null) return;
-                var it = new ListViewItem((h.KindText ?? "") + " " + "新");
-                it.SubItems.Add(h.Code);
-                it.SubItems.Add(h.Name);
-                it.SubItems.Add(IndustryMap.Text(h.Code));
-                it.SubItems.Add(h.Price.ToString("F2"));
-                it.SubItems.Add((h.ChangePct >= 0 ? "+" : "") + h.ChangePct.ToString("F2"));
-                it.SubItems.Add(h.DisplayTime == DateTime.MinValue ? "-" : h.DisplayTime.ToString("MM-dd"));
-                it.SubItems.Add(h.BarsAgo + "根");
-                it.SubItems.Add(h.SignalPrice.ToString("F2"));
-                double dev = h.SignalPrice > 0 ? (h.Price - h.SignalPrice) / h.SignalPrice * 100.0 : 0;
-                it.SubItems.Add((dev >= 0 ? "+" : "") + dev.ToString("F2"));
-                it.SubItems.Add(string.IsNullOrEmpty(h.PowerText) ? "-" : h.PowerText);
-                it.SubItems.Add(h.MacdNow.ToString("F3"));
-                it.SubItems.Add(string.IsNullOrEmpty(h.From) ? "-" : h.From);
-                it.Tag = h.Code;
-                // The row name stores the signal key. This is how CpRemoveCandidateRows can keep
-                // or remove one particular row and clear its seen entry.
-                it.Name = CpSeenKey(h);                      // 记下是哪条信号的
-                it.UseItemStyleForSubItems = false;
-                it.SubItems[0].ForeColor = h.IsIntradayCandidate ? Color.FromArgb(210, 125, 20) : BuyColor;
-                it.SubItems[0].Font = _fBoldHist;
-                it.SubItems[5].ForeColor = h.ChangePct >= 0 ? BuyColor : SellColor;
-                it.SubItems[9].ForeColor = dev >= 0 ? BuyColor : SellColor;
+                var it = CpItem(h);
+                it.Text = (h.KindText ?? "") + " " + "新";
                 for (int i = 0; i < it.SubItems.Count; i++) it.SubItems[i].BackColor = Color.FromArgb(235, 255, 245);   // 淡绿：刚发现的
                 it.ToolTipText = (h.Tip ?? "") + "\r\n\r\n★ 这是【实时盯盘】刚发现的买点（" + DateTime.Now.ToString("HH:mm:ss") + "）";
                 it.Selected = false;

@@ -451,7 +451,6 @@ namespace ChanAlert.App
                         "PT缠论盘中低吸 · 历史回看", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
-                have.Reverse();                       // 最新的在最上面
 
                 using (Form f = new Form())
                 {

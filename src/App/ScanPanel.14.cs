@@ -192,12 +192,14 @@ namespace ChanAlert.App
             RegisterWsLive(hits);
             // Only a result judged on today's auction is archived: on a trading day from 9:25 on.
             DateTime now = DateTime.Now;
-            bool auctionIn = ScanHistory.IsTradingDay(now) && now.TimeOfDay >= new TimeSpan(SelHour, SelMinute, 0);
+            bool trading = ScanHistory.IsTradingDay(now);
+            bool beforeAuction = trading && now.TimeOfDay < new TimeSpan(SelHour, SelMinute, 0);
+            bool auctionIn = trading && !beforeAuction;
             if (hits.Count == 0) PostWs("没有命中 · " + last);
             else
             {
                 PostWs(now.ToString("HH:mm") + " 完成：昨天弱 " + hits.Count + " 只，其中 ⚡弱转强 " + ws + " 只" +
-                    (auctionIn ? "。" : "（竞价还没出来，9:25 以后再判 ⚡）。"));
+                    (beforeAuction ? "（竞价还没出来，9:25 以后再判 ⚡）。" : "。"));
                 // Only the first archive of a day is kept, so a round whose auction data had not
                 // reached the daily bars yet (no ⚡) must not take that slot.
                 if (auctionIn && ws > 0) { try { SaveWsHistory(hits); } catch (Exception ex) { ErrLog.Note("ScanPanel.SaveWsHistory", ex); } }
@@ -1034,7 +1036,7 @@ namespace ChanAlert.App
                 (parts.Count > 0 ? "（" + string.Join(" / ", parts.ToArray()) + "）" : "") + (stopped ? " · 中途停止" : "");
             if (_lblCpStat != null) _lblCpStat.Text = _cpLastSummary;
             if (hits.Count == 0) PostCp("没有命中买点 · " + last);
-            else PostCp(last);
+            else PostCp("完成 · 命中 " + hits.Count + " 只" + (stopped ? "（中途停止，只列出已扫到的）" : "") + "。双击看K线；勾【实时盯盘】继续盯这批票。");
             if (auto) _cpLastAutoRun = DateTime.Now;
             if (daily)
             {
