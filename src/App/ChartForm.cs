@@ -70,13 +70,17 @@ namespace ChanAlert.App
             {
                 try { if (_chartFunds != null) { _chartFunds.Dispose(); _chartFunds = null; } } catch { }
                 try { if (_liveTimer != null) { _liveTimer.Stop(); _liveTimer.Dispose(); _liveTimer = null; } } catch { }
-                try { if (_fToolBold != null) { _fToolBold.Dispose(); _fToolBold = null; } } catch { }
-                try { if (_fToolNorm != null) { _fToolNorm.Dispose(); _fToolNorm = null; } } catch { }
                 // 从工具条移除的复选框没有 Owner，需要单独释放。
                 if (_cbDuanPivot != null && _cbDuanPivot.Owner == null) _cbDuanPivot.Dispose();
                 if (_cbLeiDuan != null && _cbLeiDuan.Owner == null) _cbLeiDuan.Dispose();
             }
             base.Dispose(disposing);
+            // 字体等工具条项目释放完再释放（项目移除时还要用字体量字）
+            if (disposing)
+            {
+                try { if (_fToolBold != null) { _fToolBold.Dispose(); _fToolBold = null; } } catch { }
+                try { if (_fToolNorm != null) { _fToolNorm.Dispose(); _fToolNorm = null; } } catch { }
+            }
         }
 
         // 当前实际取 K 线用的代码

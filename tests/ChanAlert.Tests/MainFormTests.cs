@@ -1,0 +1,245 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using ChanAlert.App;
+using ChanAlert.Core;
+using ChanAlert.Data;
+using Xunit;
+
+namespace ChanAlert.Tests
+{
+    /// <summary>The main window behind the licence gate, created as Program does after NetAuth.Ensure.</summary>
+    [Collection("standins")]
+    public class MainFormTests
+    {
+        const BindingFlags Priv = BindingFlags.NonPublic | BindingFlags.Instance;
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "chanalert-tc-" + Guid.NewGuid().ToString("N"));
+
+        public MainFormTests(StandIns s)
+        {
+            Directory.CreateDirectory(_dir);
+            var n = Notice.Refresh(5000); // 公告这次已看过：窗口显示后不弹模态公告
+            if (n != null) Notice.MarkSeen(n.Id);
+        }
+
+        AppConfig Cfg(params string[] codes)
+        {
+            var cfg = AppConfig.Load();
+            cfg.ConfigPath = Path.Combine(_dir, AppConfig.FileName);
+            cfg.Items = codes.Select(c => new WatchItem { Code = c }).ToList();
+            return cfg;
+        }
+
+        static MainForm Open(AppConfig cfg)
+        {
+            var f = new MainForm(cfg);
+            f.Show();
+            Application.DoEvents();
+            return f;
+        }
+
+        static string[] StockRow(string code)
+        {
+            foreach (var l in File.ReadAllLines(Path.Combine(StandIns.RepoRoot(), "stubs", "data", "stocks.csv"), Encoding.UTF8))
+                if (l.StartsWith(code + ",")) return l.Split(',');
+            return null;
+        }
+
+        static ListView Grid(Form f)
+        {
+            return AppTests.All(f).OfType<ListView>().First(l => l.Columns.Count > 5 && l.Columns[0].Text == "代码" && l.Columns[1].Text == "名称");
+        }
+
+        static T Tool<T>(Form f, Func<T, bool> pick) where T : ToolStripItem
+        {
+            return AppTests.All(f).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<T>()).First(pick);
+        }
+
+        static void Add(Form f, string code)
+        {
+            Tool<ToolStripTextBox>(f, b => b.ToolTipText.StartsWith("输入代码")).Text = code;
+            Tool<ToolStripButton>(f, b => b.Text == "添加").PerformClick();
+        }
+
+        static ToolStripMenuItem Menu(Form f, string text)
+        {
+            var stack = new Stack<ToolStripItem>(f.MainMenuStrip.Items.Cast<ToolStripItem>());
+            while (stack.Count > 0)
+            {
+                var it = stack.Pop() as ToolStripMenuItem;
+                if (it == null) continue;
+                if (it.Text == text) return it;
+                foreach (ToolStripItem d in it.DropDownItems) stack.Push(d);
+            }
+            return null;
+        }
+
+        static bool IsSignal(string cell)
+        {
+            return Enum.GetValues(typeof(SignalKind)).Cast<SignalKind>().Any(k => cell.Contains(Signal.KindName(k)));
+        }
+
+        [Fact]
+        public void WindowShowsEveryTabSignalCellsAndOpensTheChart()
+        {
+            var cfg = Cfg("sh600519");
+            using (var f = Open(cfg))
+            {
+                var tabs = f.Controls.OfType<TabControl>().Single();
+                Assert.Equal(new[] { "缠论监控", "今日盯盘", "持仓", "选股", "缠论选股", "5+108", "东财大神", "大单自选", "美股" },
+                    tabs.TabPages.Cast<TabPage>().Select(p => p.Text).ToArray());
+
+                var grid = Grid(f);
+                Func<Period, int> col = p => grid.Columns.Cast<ColumnHeader>().First(c => c.Text == Periods.Name(p)).Index;
+                int day = col(Period.Day), first = col(cfg.ActivePeriods()[0]);
+                Func<ListViewItem> row = () => grid.Items.Cast<ListViewItem>().FirstOrDefault(i => (string)i.Tag == "sh600519");
+                Func<bool> cells = () => row() != null && row().SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(first).Any(s => IsSignal(s.Text));
+                AppTests.Pump(cells, 120000);
+                Assert.True(cells(), "no signal cell for sh600519");
+                Assert.Equal(StockRow("sh600519")[1], row().SubItems[1].Text);
+                var days = File.ReadAllLines(Path.Combine(StandIns.RepoRoot(), "stubs", "data", "day", "sh600519.csv")).Reverse().Take(2)
+                    .Select(l => l.Split(',')).ToList();
+                double price = double.Parse(row().SubItems[2].Text, CultureInfo.InvariantCulture);
+                Assert.InRange(price, days.Min(d => double.Parse(d[3], CultureInfo.InvariantCulture)), days.Max(d => double.Parse(d[2], CultureInfo.InvariantCulture)));
+
+                // 双击这一行的日线格 → 打开该股的图
+                var at = row().SubItems[day].Bounds;
+                typeof(Control).GetMethod("OnMouseDoubleClick", Priv).Invoke(grid,
+                    new object[] { new MouseEventArgs(MouseButtons.Left, 2, at.X + 4, at.Y + at.Height / 2, 0) });
+                var chart = Application.OpenForms.OfType<ChartForm>().FirstOrDefault();
+                Assert.NotNull(chart);
+                Assert.Contains("600519", chart.Text);
+                chart.Close();
+
+                // 筛选条去掉日线：日线格清空，设置存盘
+                AppTests.All(f).OfType<CheckBox>().First(c => c.Text == Periods.Name(Period.Day)).Checked = false;
+                AppTests.Pump(() => row().SubItems[day].Text == "", 5000);
+                Assert.Equal("", row().SubItems[day].Text);
+                Assert.False(AppConfig.Load(cfg.ConfigPath).IsPeriodShown(Period.Day));
+                f.Close();
+            }
+        }
+
+        [Fact]
+        public void WatchListAddImportRemove()
+        {
+            var cfg = Cfg();
+            using (var f = Open(cfg))
+            {
+                Add(f, "600519");
+                Add(f, "sh600519"); // 已在表里：不重复
+                var w = Assert.Single(cfg.Items);
+                Assert.Equal("sh600519", w.Code);
+                Assert.Equal(StockRow("sh600519")[1], w.Name);
+
+                Assert.Equal(1, f.ImportWatch(new[] { "000001=平安银行", "600519=重复", "", "abc" }));
+                Assert.Equal(new[] { "sh600519", "sz000001" }, cfg.Items.Select(i => i.Code).ToArray());
+                Assert.Equal("平安银行", cfg.Items[1].Name);
+
+                var grid = Grid(f);
+                AppTests.Pump(() => grid.Items.Count == 2, 30000);
+                grid.Items.Cast<ListViewItem>().First(i => (string)i.Tag == "sz000001").Selected = true;
+                Tool<ToolStripButton>(f, b => b.Text == "删除选中").PerformClick();
+                Assert.Equal(new[] { "sh600519" }, cfg.Items.Select(i => i.Code).ToArray());
+                Assert.Equal(new[] { "sh600519" }, AppConfig.Load(cfg.ConfigPath).Items.Select(i => i.Code).ToArray());
+                f.Close();
+            }
+        }
+
+        [Fact]
+        public void EachMenuItemOpensItsWindow()
+        {
+            var cfg = Cfg();
+            using (var f = Open(cfg))
+            {
+                foreach (var t in new[] { "参数设置…", "推送设置…", "数据源…", "通达信目录…", "深色模式", "使用统计…", "卖飞了怎么办…",
+                    "手机端…", "自选备份…", "公告", "检查更新", "关于", "解绑本机…" })
+                    Assert.True(Menu(f, t) != null, t);
+                var open = new List<Form>();
+                try
+                {
+                    foreach (var kv in new Dictionary<string, Type> { { "信号胜率统计…", typeof(SignalPerformanceForm) },
+                        { "买点追踪…", typeof(TrackForm) }, { "板块轮动回测…", typeof(BtForm) }, { "游资跟买回测…", typeof(BtForm) } })
+                    {
+                        int before = Application.OpenForms.Count;
+                        Menu(f, kv.Key).PerformClick();
+                        var nf = Application.OpenForms[Application.OpenForms.Count - 1];
+                        Assert.True(Application.OpenForms.Count == before + 1 && nf.GetType() == kv.Value, kv.Key);
+                        open.Add(nf);
+                    }
+                    // 模态的几项在测试里不能点：同一窗口类非模态打开
+                    var sync = (MobileSync)typeof(MainForm).GetField("_sync", Priv).GetValue(f);
+                    foreach (var m in new Form[] { new SettingsForm(cfg), new PushForm(cfg), new DataSourcePanel(), new UsageForm(cfg.LogPath, 0),
+                        new SellHelpForm(), new MobileForm(sync), new WatchBackupForm(0), new NoticeForm(Notice.Refresh(5000)) })
+                    {
+                        open.Add(m);
+                        m.Show(f);
+                        Assert.True(m.Visible && m.Controls.Count > 0, m.GetType().Name);
+                    }
+                    var dark = Menu(f, "深色模式");
+                    dark.PerformClick();
+                    Assert.True(cfg.DarkTheme && Theme.Dark);
+                    dark.PerformClick();
+                    Assert.False(cfg.DarkTheme || Theme.Dark);
+                }
+                finally { foreach (var m in open) m.Dispose(); f.Close(); }
+            }
+        }
+
+        [Fact]
+        public void MobilePairingBindsAndSyncsTheWindowsData()
+        {
+            string tokenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelneVioQuant", "mobile-sync.dat");
+            using (var f = Open(Cfg()))
+            {
+                var sync = (MobileSync)typeof(MainForm).GetField("_sync", Priv).GetValue(f);
+                Assert.False(sync.CreatePair().Ok); // 没卡号不配对
+                NetAuth.Remember("TC-MOBILE", ""); // 登录成功后留下的状态
+                try
+                {
+                    var p = sync.CreatePair();
+                    Assert.True(p.Ok, p.Message);
+                    Assert.Matches("^[0-9]{6}$", p.Code);
+                    Assert.Contains("绑定成功", AppTests.Get(p.BindUrl)); // 手机打开绑定页
+                    sync.SyncNow();
+                    AppTests.Pump(() => sync.LastStatus.StartsWith("已同步") || sync.LastStatus.StartsWith("手机同步失败"), 20000);
+                    Assert.StartsWith("已同步", sync.LastStatus);
+                    Assert.True(sync.MobileBound);
+                    Assert.Equal("", sync.Unbind());
+                    Assert.False(sync.MobileBound);
+                }
+                finally { File.Delete(Path.Combine(AppConfig.BaseDir(), "auth.dat")); File.Delete(tokenFile); f.Close(); }
+            }
+        }
+
+        [Fact]
+        public void ClosingStopsTheMonitorFlushesPushesAndSavesConfig()
+        {
+            string hook = "/webhook/tc-close-" + Guid.NewGuid().ToString("N");
+            var cfg = Cfg("sh600519");
+            cfg.PushChannel = "webhook";
+            cfg.PushWebhook = "http://127.0.0.1:18891" + hook;
+            var f = Open(cfg);
+            var mon = (ChanMonitor)typeof(MainForm).GetField("_mon", Priv).GetValue(f);
+            Assert.True(mon.Running);
+            f.NotifyPush("甲", "一");
+            f.NotifyPush("乙", "二");
+            f.Close();
+            f.Dispose();
+            Assert.False(mon.Running);
+            Assert.Equal(new[] { "sh600519" }, AppConfig.Load(cfg.ConfigPath).Items.Select(i => i.Code).ToArray());
+
+            string content = null;
+            AppTests.Pump(() => (content = AppTests.Pushed(hook)) != null, 15000);
+            Assert.NotNull(content); // 合并成一条发出
+            Assert.StartsWith("缠论信号 ", content);
+            Assert.Contains("甲\n一\n\n乙\n二", content);
+        }
+    }
+}
