@@ -101,6 +101,8 @@ namespace ChanAlert.App
             _mon = mon;
             // 条件选股读取当前配置
             ChanSelectionAnalysis.ConfigProvider = delegate { return _cfg; };
+            // 选股历史存档（回看 / 回补选股历史 / N字股监控都读它）
+            if (string.IsNullOrEmpty(ScanHistory.GetPath())) ScanHistory.SetPath(System.IO.Path.Combine(AppConfig.BaseDir(), "scan_history.tsv"));
             Dock = DockStyle.Fill;
             Font = new Font("Microsoft YaHei UI", 9f);
             _fBoldHist = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold);
