@@ -134,18 +134,6 @@ namespace ChanAlert.App
             catch { return false; }
         }
 
-        static string Get(string url)
-        {
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-            req.Method = "GET";
-            req.Timeout = TimeoutMs;
-            req.ReadWriteTimeout = TimeoutMs;
-            req.KeepAlive = false;
-            req.Proxy = null;
-            try { req.UserAgent = "FenlaTix/2.5.100 [IOS_WEBAPP_VERIFIED]"; } catch { }
-            using (WebResponse resp = req.GetResponse())
-            using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                return sr.ReadToEnd();
-        }
+        static string Get(string url) { return Notice.Get(url, TimeoutMs); }
     }
 }

@@ -188,7 +188,7 @@ namespace ChanAlert.App
             }
             catch { return null; }
         }
-        private static string Get(string url, int timeoutMs)
+        internal static string Get(string url, int timeoutMs)
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = "GET";

@@ -1111,27 +1111,17 @@ namespace ChanAlert.App
         // ================================================================
         private void BuildChanSelectTab()
         {
-            TabPage page = new TabPage("缠论选股精选") { BackColor = Color.White };
-            ListView lv = new ListView
-            {
-                Dock = DockStyle.Fill,
-                View = View.Details,
-                FullRowSelect = true,
-                GridLines = true,
-                MultiSelect = true,
-                HideSelection = false
-            };
-            Ui.DoubleBuffer(lv);
             // The 22 cells ChanSelectPanel.Render writes per row.
             string[] cols = { "来源", "代码", "名称", "行业", "类型", "信号日", "原始信号日", "截止", "参考价", "买入价", "通过", "建仓/抄底",
                 "距信号%", "量比", "资金/大单", "理由", "次日", "次日曾红", "收盘红", "模拟收益", "结果", "首次扫描" };
             int[] w = { 120, 78, 88, 88, 84, 60, 76, 50, 62, 70, 48, 90, 64, 60, 120, 300, 64, 64, 56, 70, 110, 120 };
-            for (int i = 0; i < cols.Length; i++) lv.Columns.Add(cols[i], w[i]);
-            HookChartClick(lv);
+            // MakeList puts the list on its page; ChanSelectPanel hosts it instead, and the panel is the page's marker.
+            ListView lv = MakeList(_tabs, "缠论选股精选", cols, w);
+            TabPage page = (TabPage)lv.Parent;
+            page.Controls.Remove(lv);
             _chanSelect = new ChanSelectPanel(lv, Path.Combine(AppConfig.BaseDir(), "chan_select_book.xml"),
                 delegate { return Unlocked; }, WatchCodeList);
             page.Controls.Add(_chanSelect);
-            _tabs.TabPages.Add(page);
         }
 
         // ================================================================
