@@ -5,6 +5,9 @@ Stands in for the market itself: writes a list of stocks with names and industri
 260 trading days per code (A shares, indices, ETFs, US stocks, futures), 1-minute bars for the last days of
 the A shares and indices, the 龙虎榜 seat list and the author's server files (notice, update). Some limit-up,
 broken-board and limit-down days are planted near the end so the limit-up scans have something to find.
+About 1,100 more plain A shares ("breadth") with only the last few daily bars fill the whole-market snapshot
+(market temperature, sectors), and tdx/T0002/hq_cache holds a 通达信 industry table (tdxhy.cfg + tdxzs3.cfg, GBK)
+for every A share.
 Usage: gen_data.py [out_dir] [--end YYYY-MM-DD] [--days N] [--min-days N] [--seed N]
 """
 import argparse
@@ -101,6 +104,28 @@ SEATS = [
     ("长江证券股份有限公司武汉友谊路证券营业部", ""),
     ("海通证券股份有限公司南京广州路证券营业部", ""),
 ]
+
+# 全市场广度股（"breadth"）：约 1100 只普通 A 股，只有最近 BREADTH_DAYS 根日线（昨收 + 前 5 日量比够用），
+# 给全市场快照、市场温度和板块强弱凑够家数；不摆涨跌停（涨跌幅限在主板 ±6%、创业板 ±12%）。
+# 代码段与只数、行业（名称后缀）；代码避开上面的票和 BREADTH_RESERVED（测试里当"查无此股"用的代码，以及这个种子
+# 会抽到的、内置行业表 src/Data/Industry.json 里的真实大盘股）
+BREADTH_DAYS = 6
+BREADTH_BOARDS = [("sh", 600000, 605999, 550), ("sz", 0, 3999, 350), ("sz", 300000, 301999, 200)]
+BREADTH_INDUSTRIES = [
+    ("银行", ["银行", "农商行"]), ("证券", ["证券"]), ("保险", ["保险", "人寿"]), ("白酒", ["酒业"]),
+    ("食品加工", ["食品", "粮油"]), ("家电", ["电器", "家电"]), ("汽车整车", ["汽车"]), ("汽车零部件", ["汽配", "精工"]),
+    ("半导体", ["微电子", "半导体"]), ("元件", ["电子", "电路"]), ("消费电子", ["精密", "智能"]),
+    ("光学光电子", ["光电", "显示"]), ("软件开发", ["软件", "信息"]), ("计算机设备", ["数码", "计算机"]),
+    ("通信设备", ["通信", "网络"]), ("电池", ["锂电", "电源"]), ("光伏设备", ["光能", "光伏"]),
+    ("电网设备", ["电气", "电工"]), ("电力", ["电力", "能源"]), ("工业金属", ["铜业", "铝业"]),
+    ("能源金属", ["锂业", "钴业"]), ("化学制品", ["化学", "化工"]), ("化学制药", ["药业", "制药"]),
+    ("中药", ["中药", "本草"]), ("医疗器械", ["医疗", "器械"]), ("医疗服务", ["医学", "健康"]),
+    ("生物制品", ["生物"]), ("房地产", ["地产", "置业"]), ("专用设备", ["重工", "机械"]), ("通用设备", ["机电", "装备"]),
+]
+BREADTH_PREFIXES = ("华信 永安 金达 恒通 宏远 天成 瑞丰 嘉禾 鼎盛 中科 海正 东华 南方 北辰 西部 信达 新宇 博远 泰和 长盛 "
+                    "华泰 汇通 兴业 明德 正元 中环 九鼎 万里 百川 联合 佳运 凯利 德润 诚达 宇通 广信 安泰 昌盛 同方 协和 "
+                    "富春 锦江 龙盛 荣泰 鑫源 振华 晨光 星河 华光 远景").split()
+BREADTH_RESERVED = {"sh600000", "sh609999", "sz000002", "sz300999", "sh600489", "sz002241"}
 
 # 末段安排（相对最后一天的位置 → 形态）：保证涨停池、连板、炸板、弱转强、跌停都有票
 PLAN = {
@@ -239,6 +264,59 @@ def gen_plain(rng, p0, beta, sig, mkt, dates, tick, amount):
     return rows
 
 
+def gen_breadth(rng, mkt, dates, taken, reserved):
+    """广度股：[(code, name, industry, float, total, rows)]；行业各带一条板块因子，使板块间强弱有别。"""
+    dates, mkt = dates[-BREADTH_DAYS:], mkt[-BREADTH_DAYS:]
+    sector = {ind: [rng.gauss(0, 0.008) for _ in dates] for ind, _ in BREADTH_INDUSTRIES}
+    names = set()
+    out = []
+    for pre, lo, hi, n in BREADTH_BOARDS:
+        picked = set()
+        while len(picked) < n:
+            code = "%s%06d" % (pre, rng.randint(lo, hi))
+            if code not in taken and code not in reserved:
+                picked.add(code)
+        for code in sorted(picked):
+            ind, sufs = rng.choice([x for x in BREADTH_INDUSTRIES if code[2:4] != "30" or x[0] not in ("银行", "证券", "保险")])
+            name = rng.choice(BREADTH_PREFIXES) + rng.choice(sufs)
+            while name in names:
+                name = rng.choice(BREADTH_PREFIXES) + rng.choice(sufs)
+            names.add(name)
+            p0 = round(math.exp(rng.uniform(math.log(3), math.log(60))), 2)
+            fl = rng.uniform(1.5, 25.0)
+            tot = fl * rng.uniform(1.0, 1.5)
+            beta, sig = rng.uniform(0.7, 1.4), rng.uniform(0.008, 0.02)
+            cap = 0.12 if code[2:4] == "30" else 0.06
+            rows, pre_c = [], p0
+            for i, d in enumerate(dates):
+                r = max(-cap, min(cap, beta * mkt[i] + sector[ind][i] + rng.gauss(0, sig)))
+                o, h, l, c = gen_ohlc(rng, pre_c, r, 0.01)
+                turn = rng.uniform(0.005, 0.03) * (1 + 25 * abs(r))
+                vol = int(fl * 1e8 * turn / 100) * 100
+                rows.append((d, o, h, l, c, vol, int(vol * (o + h + l + c) / 4)))
+                pre_c = c
+            out.append((code, name, ind, int(fl * 1e8), int(tot * 1e8), rows))
+    return out
+
+
+def write_tdx_industries(out, meta):
+    """通达信行业表（T0002/hq_cache 的 tdxhy.cfg + tdxzs3.cfg，GBK）：覆盖 stocks.csv 里每只 A 股。"""
+    folder = os.path.join(out, "tdx", "T0002", "hq_cache")
+    os.makedirs(folder, exist_ok=True)
+    inds = []
+    for m in meta:
+        if m[3] == "stock" and m[2] not in inds:
+            inds.append(m[2])
+    tcode = {ind: "T%04d" % (101 + k) for k, ind in enumerate(inds)}
+    with open(os.path.join(folder, "tdxzs3.cfg"), "w", encoding="gbk", newline="\r\n") as f:
+        for k, ind in enumerate(inds):
+            f.write("%s|%d|2|1|0|%s\n" % (ind, 880301 + k, tcode[ind]))
+    with open(os.path.join(folder, "tdxhy.cfg"), "w", encoding="gbk", newline="\r\n") as f:
+        for m in meta:
+            if m[3] == "stock":
+                f.write("%d|%s|%s|||\n" % ({"sz": 0, "sh": 1, "bj": 2}[m[0][:2]], m[0][2:], tcode[m[2]]))
+
+
 def minute_lines(code, rows, ndays, grid, tick, name):
     out = ["time,open,high,low,close,volume,amount"]
     for bar in rows[-ndays:]:
@@ -294,10 +372,6 @@ def main():
         write_days(os.path.join(out, "day", code + ".csv"), rows, 1.0)
         meta.append((code, name, exch, "fut", mult, 0))
 
-    with open(os.path.join(out, "stocks.csv"), "w", encoding="utf-8", newline="\n") as f:
-        f.write("code,name,industry,kind,float_shares,total_shares\n")
-        for m in meta:
-            f.write("%s,%s,%s,%s,%d,%d\n" % m)
     with open(os.path.join(out, "seats.csv"), "w", encoding="utf-8", newline="\n") as f:
         f.write("name,youzi\n")
         for s in SEATS:
@@ -329,8 +403,20 @@ def main():
                        "trades": [{"date": dates[i].isoformat(), "code": c, "level": lv} for i, c, lv in trades]})
     with open(os.path.join(out, "combos.json"), "w", encoding="utf-8") as f:
         json.dump(combos, f, ensure_ascii=False, indent=1)
+    # 广度股：日线只留最近几天，追加在 stocks.csv 末尾；再写通达信行业表
+    shutil.rmtree(os.path.join(out, "tdx"), ignore_errors=True)
+    taken = {m[0] for m in meta}
+    for code, name, ind, fl, tot, rows in gen_breadth(random.Random(rng.random()), mkt, dates, taken, BREADTH_RESERVED):
+        write_days(os.path.join(out, "day", code + ".csv"), rows, 0.01)
+        meta.append((code, name, ind, "stock", fl, tot))
+    with open(os.path.join(out, "stocks.csv"), "w", encoding="utf-8", newline="\n") as f:
+        f.write("code,name,industry,kind,float_shares,total_shares\n")
+        for m in meta:
+            f.write("%s,%s,%s,%s,%d,%d\n" % m)
+    write_tdx_industries(out, meta)
     with open(os.path.join(out, "README.txt"), "w", encoding="utf-8") as f:
-        f.write(README % {"end": end.isoformat(), "days": a.days, "min_days": a.min_days, "seed": a.seed})
+        f.write(README % {"end": end.isoformat(), "days": a.days, "min_days": a.min_days, "seed": a.seed,
+                          "breadth": BREADTH_DAYS})
     print("wrote", out, "days", dates[0], "..", dates[-1])
 
 
@@ -348,6 +434,11 @@ combos.json      东财实盘组合 ("大神"): id, name, author and trades (dat
 own/notice.json  answer of /api/notice (delete the file for "no notice")
 own/update.json  answer of /api/update/check: version, log, force, updated, file (a file in own/ served as the download)
 hist/<date>.json optional stored answers of /api/hist/day (otherwise computed from the bars)
+tdx/T0002/hq_cache/tdxhy.cfg, tdxzs3.cfg   通达信 industry table (GBK) of every A share in stocks.csv: point the
+                 program's 通达信 folder (AppConfig TdxDir, set by start.sh) at data/tdx
+
+The A shares listed after the futures in stocks.csv are the "breadth" set: plain stocks with only the last %(breadth)d daily bars (previous
+close and the 5-day volume ratio), no limit moves; they fill the whole-market snapshot (market temperature, sectors).
 
 Edit any file while the stand-ins run: they re-read changed files on the next request.
 Futures contracts (nf_RB2701 ...) are all served from the product's series; the main contract is the one

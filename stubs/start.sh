@@ -4,7 +4,8 @@
 #   http_server.py — the author's endpoints, AI, push sinks on HTTP_PORT; public feeds on HTTPS_PORT (443)
 # As root it first runs setup_hosts.sh (hosts file + local CA; STUB_NO_HOSTS=1 skips it).
 # With a program data folder (the program's AppConfig.BaseDir: CHANALERT_HOME or the exe folder) it writes
-# auth.ini there (url = this licence stand-in, which always refuses) and sets TdxHosts/ExHqHosts in config.xml.
+# auth.ini there (url = this licence stand-in, which always refuses) and sets TdxHosts/ExHqHosts in config.xml,
+# and TdxDir (the 通达信 folder: its T0002/hq_cache industry table) to the data folder's tdx/.
 # Usage: start.sh [program data folder]
 # Env: STUB_TDX_PORT / STUB_EXHQ_PORT / STUB_HTTP_PORT / STUB_HTTPS_PORT override the ports below,
 #      STUB_DATA (data folder, default stubs/data), STUB_CLOCK (live | data | YYYY-MM-DDTHH:MM),
@@ -73,24 +74,24 @@ done
 if [ -n "$1" ]; then
     mkdir -p "$1"
     printf 'url=http://127.0.0.1:%s/Verifyfile/api.php\napp_key=%s\n' "$HTTP_PORT" "$APP_KEY" > "$1/auth.ini"
-    python3 - "$1/config.xml" "127.0.0.1:$TDX_PORT" "127.0.0.1:$EXHQ_PORT" <<'PY'
+    python3 - "$1/config.xml" "127.0.0.1:$TDX_PORT" "127.0.0.1:$EXHQ_PORT" "$(cd "$DATA" && pwd)/tdx" <<'PY'
 import os, sys
 import xml.etree.ElementTree as ET
-path, tdx, exhq = sys.argv[1:]
+path, tdx, exhq, tdxdir = sys.argv[1:]
 if os.path.exists(path):
     tree = ET.parse(path)
     root = tree.getroot()
 else:
     root = ET.Element("AppConfig")
     tree = ET.ElementTree(root)
-for name, val in (("TdxHosts", tdx), ("ExHqHosts", exhq)):
+for name, val in (("TdxHosts", tdx), ("ExHqHosts", exhq), ("TdxDir", tdxdir)):
     el = root.find(name)
     if el is None:
         el = ET.SubElement(root, name)
     el.text = val
 tree.write(path, encoding="utf-8", xml_declaration=True)
 PY
-    echo "wrote $1/auth.ini and TdxHosts/ExHqHosts in $1/config.xml"
+    echo "wrote $1/auth.ini and TdxHosts/ExHqHosts/TdxDir in $1/config.xml"
 fi
 echo "tdx_server  pid $(cat "$RUN/tdx.pid")  127.0.0.1:$TDX_PORT (7709 main+money) 127.0.0.1:$EXHQ_PORT (7727 ExHq)  log $RUN/tdx.log"
 echo "http_server pid $(cat "$RUN/http.pid")  http://127.0.0.1:$HTTP_PORT${HTTPS_ARGS:+  https :$HTTPS_PORT}  log $RUN/http.log"

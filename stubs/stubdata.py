@@ -202,16 +202,18 @@ class Store:
         return out
 
     def day_rows(self, code):
-        rows = self._read(os.path.join("day", code + ".csv"), lambda t: self._parse_bars(t, False)) or []
-        res = []
-        for r in rows:
-            try:
-                d = _dt.date.fromisoformat(r[0][:10])
-            except ValueError:
-                continue
-            res.append((d,) + r[1:])
-        res.sort(key=lambda x: x[0])
-        return res
+        """日线 [(date, o, h, l, c, v, a)]，按日期排好；随文件缓存（调用方只读）。"""
+        def parse(text):
+            res = []
+            for r in self._parse_bars(text, False):
+                try:
+                    d = _dt.date.fromisoformat(r[0][:10])
+                except ValueError:
+                    continue
+                res.append((d,) + r[1:])
+            res.sort(key=lambda x: x[0])
+            return res
+        return self._read(os.path.join("day", code + ".csv"), parse) or []
 
     def stored_minutes(self, code):
         def parse(text):

@@ -121,6 +121,7 @@ namespace ChanAlert.App
             if (string.IsNullOrEmpty(c.LogPath)) c.LogPath = Path.Combine(BaseDir(), "signals.csv");
             // 通达信行情/资金池与扩展行情指向设置里的主机（空 = 内置服务器表）
             Tdx7709.CustomHosts = c.TdxHosts;
+            if (!string.IsNullOrEmpty(c.TdxDir)) TdxLocal.Root = c.TdxDir;
             ExHqOptionSource.CustomHosts = c.ExHqHosts;
             return c;
         }

@@ -118,6 +118,33 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
+        public void OverviewOfTheStandInMarketRatesItAndRanksSectorsWithLeaders()
+        {
+            // as TodayWatchPanel builds it: the whole-market snapshot, industries from the 通达信 folder start.sh configured
+            MarketWatchOverview o = new MarketWatchEngine(true).Build(new Dictionary<string, string>(), MarketSnapshot.All());
+            Dictionary<string, string[]> csv = StubCsv.Stocks();
+            var stocks = csv.Values.Where(f => f[3] == "stock").ToList();
+            Assert.False(o.IsPreviousCloseReference);
+            Assert.DoesNotContain(o.State, new[] { "盘前等待竞价", "行情暂不可用" });
+            Assert.Equal(stocks.Count, o.ValidQuoteCount);
+            Assert.InRange(o.Temperature, 1, 100);
+            Assert.Equal(5, o.Factors.Count);
+            if (!StubCsv.AnchorPartial)
+            {
+                int up = stocks.Count(f => { var d = StubCsv.Days(f[0]); return (d[d.Count - 1].C / d[d.Count - 2].C - 1) * 100 > 0.01; });
+                Assert.Equal(up, o.UpCount);
+            }
+            Assert.InRange(o.Sectors.Count, 8, 16);
+            foreach (SectorStrength s in o.Sectors)
+            {
+                Assert.Equal(stocks.Count(f => f[2] == s.Name), s.Count);
+                foreach (MarketLeader l in new[] { s.Leader1, s.Leader2, s.Leader3 })
+                    Assert.Equal(s.Name, csv[l.Code][2]);
+                Assert.Equal("核心", s.Leader1.Role);
+            }
+        }
+
+        [Fact]
         public void EngineRatesBreadthIntoTemperatureAndWaitsOnAThinSnapshot()
         {
             var eng = new MarketWatchEngine();
@@ -131,7 +158,13 @@ namespace ChanAlert.Tests
             Assert.Contains(down.State, new[] { "偏弱", "高风险" });
             Assert.True(up.Temperature > down.Temperature, up.Temperature + " <= " + down.Temperature);
             Assert.Contains(up.Factors, f => f.Name == "市场广度" && f.Summary.Contains("上涨 1200 / 下跌 0"));
-            MarketWatchOverview thin = eng.Build(names, Market(999, 4));
+            // in a program folder without a K-line cache (whole-market scans leave 1,000+ daily closes to fall back on)
+            string home = Environment.GetEnvironmentVariable("CHANALERT_HOME"), empty = Path.Combine(Path.GetTempPath(), "chanalert-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(empty);
+            Environment.SetEnvironmentVariable("CHANALERT_HOME", empty);
+            MarketWatchOverview thin;
+            try { thin = eng.Build(names, Market(999, 4)); }
+            finally { Environment.SetEnvironmentVariable("CHANALERT_HOME", home); Directory.Delete(empty, true); }
             Assert.Equal("盘前等待竞价", thin.State);
             Assert.Equal(999, thin.SnapshotCount);
             Assert.Equal("行情暂不可用", eng.Build(names, new Dictionary<string, Tdx7709.Snap>()).State);

@@ -13,10 +13,12 @@ namespace ChanAlert.Tests
         public class Row { public DateTime Day; public double O, H, L, C, V; }
         static string Dir { get { return Path.Combine(StandIns.RepoRoot(), "stubs", "data"); } }
 
+        static Dictionary<string, string[]> _stocks;   // read once: the stand-in market has ~1,100 stocks
+
         public static Dictionary<string, string[]> Stocks()   // code → code,name,industry,kind,...
         {
-            return File.ReadAllLines(Path.Combine(Dir, "stocks.csv")).Skip(1).Select(l => l.Split(','))
-                .ToDictionary(f => f[0], f => f);
+            return _stocks ?? (_stocks = File.ReadAllLines(Path.Combine(Dir, "stocks.csv")).Skip(1).Select(l => l.Split(','))
+                .ToDictionary(f => f[0], f => f));
         }
 
         public static DateTime Anchor()
@@ -42,9 +44,12 @@ namespace ChanAlert.Tests
                     O = D(f[1]), H = D(f[2]), L = D(f[3]), C = D(f[4]), V = D(f[5]) }).ToList();
         }
 
+        static DateTime _last;   // the data's last day (read once)
+
         public static List<Row> Days(string code)
         {
-            DateTime last = Raw("sh000001").Last().Day, anchor = Anchor();
+            if (_last == DateTime.MinValue) _last = Raw("sh000001").Last().Day;
+            DateTime last = _last, anchor = Anchor();
             int off = 0;
             for (DateTime d = last; d < anchor; off++) d = Shift(d, 1);
             bool anchorDone = anchor != DateTime.Today || Minute >= 900;
