@@ -692,15 +692,23 @@ namespace ChanAlert.App
         {
             base.OnFormClosing(e);
             if (e.Cancel) return;
-            _timer.Stop();
-            _tdxTimer.Stop();
-            _mon.Stop();
             FlushPush(true);
-            if (_sync != null) _sync.Dispose();
-            _fundWatch.Dispose();
             _cfg.Save();
-            _tray.Visible = false;
-            _tray.Dispose();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _timer.Dispose();
+                _tdxTimer.Dispose();
+                _mon.Stop();
+                if (_sync != null) _sync.Dispose();
+                _fundWatch.Dispose();
+                _tray.Visible = false;
+                _tray.Dispose();
+            }
+            base.Dispose(disposing);
         }
     }
 }

@@ -99,7 +99,7 @@ namespace ChanAlert.Tests
                 Func<Period, int> col = p => grid.Columns.Cast<ColumnHeader>().First(c => c.Text == Periods.Name(p)).Index;
                 int day = col(Period.Day), first = col(cfg.ActivePeriods()[0]);
                 Func<ListViewItem> row = () => grid.Items.Cast<ListViewItem>().FirstOrDefault(i => (string)i.Tag == "sh600519");
-                Func<bool> cells = () => row() != null && row().SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(first).Any(s => IsSignal(s.Text));
+                Func<bool> cells = () => row() != null && row().SubItems[1].Text.Length > 0 && row().SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(first).Any(s => IsSignal(s.Text));
                 AppTests.Pump(cells, 120000);
                 Assert.True(cells(), "no signal cell for sh600519");
                 Assert.Equal(StockRow("sh600519")[1], row().SubItems[1].Text);
