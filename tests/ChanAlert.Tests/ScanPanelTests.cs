@@ -234,16 +234,32 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
-        public void LockedPageRefusesToScan()
+        public void LockedPageAsksForThePasswordRefusesAWrongOneAndRefusesToScan()
         {
-            var cfg = AppConfig.Load();
-            Assert.True(cfg.HasPassword);
-            Assert.False(cfg.CheckPassword("123456"));
-            Assert.False(cfg.CheckPassword(""));
-            Assert.False(cfg.ScanRemembered());          // so TryUnlock would ask, and refuse a wrong answer
             using (var h = new SpHost())
             {
                 h.P.Unlocked = false;
+                // 密码框里填一个错的、确定；之后的“密码不正确”框也关掉
+                var asked = new List<string>();
+                var t = new Timer { Interval = 150 };
+                t.Tick += delegate
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        if (f == h.Form || !f.Modal) continue;
+                        asked.Add(f.Text);
+                        var box = f.Controls.OfType<TextBox>().FirstOrDefault();
+                        if (box != null) { box.Text = "wrong-guess"; f.DialogResult = DialogResult.OK; }
+                        else f.DialogResult = DialogResult.OK;
+                    }
+                };
+                t.Start();
+                try { Assert.False(h.P.TryUnlock(h.Form)); }
+                finally { t.Dispose(); }
+                Assert.Contains("需要密码", asked);
+                Assert.True(asked.Count >= 2, string.Join(" | ", asked));   // 密码框 + 密码不正确
+                Assert.False(h.P.Unlocked);
+
                 h.P.RunScan(false, false);
                 h.Call("RunMa108Scan");
                 SpHost.Pump(() => false, 300);
