@@ -41,6 +41,7 @@ namespace ChanAlert.Tests
             var f = new Form { Width = 1300, Height = 800, ShowInTaskbar = false };
             panel.Dock = DockStyle.Fill;
             f.Controls.Add(panel);
+            StandIns.StopTimersOnDispose(f);
             f.Show();
             return panel;
         }

@@ -39,6 +39,7 @@ namespace ChanAlert.Tests
         static MainForm Open(AppConfig cfg)
         {
             var f = new MainForm(cfg);
+            StandIns.StopTimersOnDispose(f);
             f.Show();
             Application.DoEvents();
             return f;

@@ -180,7 +180,8 @@ namespace ChanAlert.Tests
             {
                 ListView lv = List(panel, "组合名");
                 panel.SetUnlocked(true);   // the state a successful 全功能版 unlock leaves
-                Assert.True(Ui2.Until(() => lv.Items.Count == names.Count, 30000), "rows " + lv.Items.Count);
+                Assert.True(Ui2.Until(() => lv.Items.Count == names.Count, 30000),
+                    "rows " + lv.Items.Count + " | " + string.Join(" | ", Ui2.All(panel).OfType<Label>().Select(l => l.Text)));
                 var rows = lv.Items.Cast<ListViewItem>().ToList();
                 Assert.Equal(names.OrderBy(x => x), rows.Select(r => r.SubItems[2].Text).OrderBy(x => x));
                 var rates = rows.Select(r => Ui2.D(r.SubItems[4].Text)).ToList();

@@ -34,6 +34,7 @@ namespace ChanAlert.Tests
             Mon = new ChanMonitor(Cfg, new AlertManager(Cfg, null));
             P = new ScanPanel(Cfg, Mon);
             Form.Controls.Add(P);
+            StandIns.StopTimersOnDispose(Form);
             Form.Show();
             P.Unlocked = true;
         }

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Windows.Forms;
 using ChanAlert.App;
 using Xunit;
 
@@ -20,6 +23,8 @@ namespace ChanAlert.Tests
             Home = Path.Combine(Path.GetTempPath(), "chanalert-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("CHANALERT_HOME", Home);
+            // Many panels and scans block pool threads on network calls; under Mono a starved pool stalls HTTPS requests.
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
             Sh("start.sh", "\"" + Home + "\"");
             Cfg = AppConfig.Load();
         }
@@ -39,6 +44,30 @@ namespace ChanAlert.Tests
         }
 
         public void Dispose() { Sh("stop.sh", ""); }
+
+        /// <summary>
+        /// A panel's WinForms timers keep ticking after its host form is disposed (the program keeps its panels for
+        /// its whole run); in a test run they would pile up work from earlier tests, so they are disposed with the host.
+        /// </summary>
+        public static void StopTimersOnDispose(Control root)
+        {
+            var all = new List<Control>();
+            Walk(root, all);
+            root.Disposed += delegate
+            {
+                foreach (var c in all)
+                    for (Type t = c.GetType(); t != typeof(Control); t = t.BaseType)
+                        foreach (var fi in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                            if (fi.FieldType == typeof(System.Windows.Forms.Timer))
+                                ((System.Windows.Forms.Timer)fi.GetValue(c))?.Dispose();
+            };
+        }
+
+        static void Walk(Control c, List<Control> all)
+        {
+            all.Add(c);
+            foreach (Control k in c.Controls) Walk(k, all);
+        }
     }
 
     [CollectionDefinition("standins")]

@@ -180,6 +180,7 @@ namespace ChanAlert.Tests
                 {
                     var p = new CustomPanel(_s.Cfg);
                     form.Controls.Add(p);
+                    StandIns.StopTimersOnDispose(form);
                     form.Show();
                     var grid = F<ListView>(p, "_grid");
                     Assert.True(Pump(() => { p.Tick(); return grid.Items.Count > 0 && (grid.Items[0].SubItems[4].Text + grid.Items[0].SubItems[5].Text).Trim('0').Length > 0; }, 30000));
@@ -204,6 +205,7 @@ namespace ChanAlert.Tests
             {
                 var p = new UsScanPanel(_s.Cfg);
                 form.Controls.Add(p);
+                StandIns.StopTimersOnDispose(form);
                 form.Show();
                 F<NumericUpDown>(p, "_nRecent").Value = 60;
                 F<CheckBox>(p, "_chkBuyOnly").Checked = false;
@@ -232,6 +234,7 @@ namespace ChanAlert.Tests
             {
                 var p = new ChanSelectPanel(new ListView(), System.IO.Path.Combine(_s.Home, "chan_select_test.xml"), () => unlocked, () => watch);
                 form.Controls.Add(p);
+                StandIns.StopTimersOnDispose(form);
                 form.Show();
                 F<CheckBox>(p, "_watchOnly").Checked = true;
                 var st = F<Label>(p, "_status");
