@@ -139,7 +139,11 @@ PLAN = {
     "sh601012": {-1: "dt"},                              # 最后一天跌停
     "bj830799": {-4: "zt"},                              # 北交所 30cm
     "sh600030": {-3: "zt", -2: "zt", -1: "gapup"},       # 2 板后次日高开（2进3 候选）
+    # N字龙头二波（尾盘低吸）：2 连板后缩量回调 4 天、横住 4 天
+    "sh600276": {-10: "zt", -9: "zt", -8: "pb", -7: "pb", -6: "pb", -5: "pb", -4: "flat", -3: "flat", -2: "flat", -1: "flat"},
 }
+# 回调 / 横盘日的固定收益
+SHAPE_RET = {"pb": -0.025, "flat": 0.004}
 
 
 def weekdays(end, n):
@@ -233,6 +237,7 @@ def gen_stock(rng, code, name, p0, float_sh, beta, sig, mkt, dates, plan):
         shape = plan.get(i - n)
         # 向起始价回归的一项，免得一年下来涨跌几倍
         r = beta * mkt[i] + drift + rng.gauss(0, sig) - 0.02 * math.log(pre / p0)
+        r = SHAPE_RET.get(shape, r)
         if shape is None and i < n - 6:
             # 历史上零星的涨停、连板
             p = 0.22 if prev_zt else 0.007

@@ -150,6 +150,20 @@ namespace ChanAlert.Tests
                 Assert.True(m.Success, h.Status);
                 Assert.Equal(int.Parse(m.Groups[4].Value), tail.Items.Count);
                 Assert.Equal(int.Parse(m.Groups[1].Value), tail.Items.Cast<ListViewItem>().Count(i => i.Text.Contains("高分")));
+
+                // the planted N字 stock (stubs/gen_data.py): shape and judgement filled
+                const string code = "sh600276";
+                var rows = StubCsv.Days(code);
+                int last = rows.Count - 1, l2 = Enumerable.Range(0, rows.Count).Last(i => StubCsv.Sealed(code, rows, i)), hi = l2;
+                for (int i = l2; i <= last; i++) if (rows[i].H > rows[hi].H) hi = i;
+                string[] c = tail.Items.Cast<ListViewItem>().Single(i => (string)i.Tag == code).SubItems
+                    .Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text).ToArray();
+                Assert.Contains(c[0], new[] { "✔ 高分", "○ 中等", "✘ 低分" });
+                Assert.Equal(StubCsv.Stocks()[code][1], c[3]);
+                Assert.Equal(((rows[hi].H - rows[last].C) / rows[hi].H * 100).ToString("F1") + "%", c[8]);
+                Assert.Equal((last - hi).ToString(), c[9]);
+                Assert.Equal(StubCsv.Boards(code, rows, l2).ToString(), c[10]);
+                Assert.Equal(Math.Round(rows[last].C * 0.95, 3).ToString("F2") + "(-5%)", c[15]);
             }
         }
 
