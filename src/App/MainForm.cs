@@ -109,6 +109,8 @@ namespace ChanAlert.App
         void BuildPanels()
         {
             _band = new BandPanel(_cfg) { Dock = DockStyle.Fill };
+            _band.AlertEvent = (t, log) => NotifyAlert(t, false);
+            _band.PushSink = NotifyPush;
             _pageHoldings.Controls.Add(_band);
             _today = new TodayWatchPanel(_cfg, _mon, _band) { Dock = DockStyle.Fill };
             _today.PushSink = NotifyPush;
@@ -181,6 +183,7 @@ namespace ChanAlert.App
         {
             var bar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
             var add = new ToolStripButton("添加");
+            _addBox.TextBox.MinimumSize = new Size(_addBox.Width, 0); // Mono 按文本框的首选宽（0）排工具条
             add.Click += delegate { AddStock(_addBox.Text); };
             _addBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; AddStock(_addBox.Text); } };
             var del = new ToolStripButton("删除选中");
@@ -489,7 +492,7 @@ namespace ChanAlert.App
         {
             base.OnKeyDown(e);
             string d = QuickChartInput.DigitForKey(e.KeyCode);
-            if (d == null || e.Control || e.Alt) return;
+            if (string.IsNullOrEmpty(d) || e.Control || e.Alt) return;
             if (!QuickChartInput.SupportsPage(_tabs.SelectedTab, _pageMonitor, _pageHoldings) || QuickChartInput.IsEditing(ActiveControl)) return;
             e.SuppressKeyPress = true;
             OpenQuickChart(d);

@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using ChanAlert.App;
 using ChanAlert.Core;
 using ChanAlert.Data;
+using ChanAlert.Scan;
 using Xunit;
 
 namespace ChanAlert.Tests
@@ -151,6 +152,73 @@ namespace ChanAlert.Tests
                 Assert.Equal(new[] { "sh600519" }, AppConfig.Load(cfg.ConfigPath).Items.Select(i => i.Code).ToArray());
                 f.Close();
             }
+        }
+
+        [Fact]
+        public void CodeBoxIsVisibleAndAddsATypedCodeOnEnter()
+        {
+            var cfg = Cfg();
+            using (var f = Open(cfg))
+            {
+                var box = Tool<ToolStripTextBox>(f, b => b.ToolTipText.StartsWith("输入代码"));
+                Assert.Equal(110, box.TextBox.Width);
+                box.Text = "600519";
+                typeof(Control).GetMethod("OnKeyDown", Priv).Invoke(box.TextBox, new object[] { new KeyEventArgs(Keys.Enter) });
+                Assert.Equal("sh600519", Assert.Single(cfg.Items).Code);
+                Assert.Equal("", box.Text);
+                f.Close();
+            }
+        }
+
+        [Fact]
+        public void OnlyADigitKeyOpensTheQuickChartDialog()
+        {
+            using (var f = Open(Cfg()))
+            {
+                var typed = new List<string>();
+                var t = new Timer { Interval = 50 };
+                t.Tick += delegate
+                {
+                    foreach (var q in Application.OpenForms.OfType<QuickChartInputForm>().ToList())
+                    {
+                        typed.Add(AppTests.All(q).First(c => c.Name == "QuickChartCode").Text);
+                        q.DialogResult = DialogResult.Cancel;
+                    }
+                };
+                t.Start();
+                f.ActiveControl = Grid(f);
+                try
+                {
+                    foreach (var k in new[] { Keys.A, Keys.Left, Keys.Delete, Keys.D6, Keys.NumPad3 })
+                        typeof(MainForm).GetMethod("OnKeyDown", Priv).Invoke(f, new object[] { new KeyEventArgs(k) });
+                }
+                finally { t.Dispose(); f.Close(); }
+                Assert.Equal(new[] { "6", "3" }, typed);
+            }
+        }
+
+        [Fact]
+        public void HoldingUnderItsStopReachesTheAlertLogAndThePhone()
+        {
+            string hook = "/webhook/tc-hold-" + Guid.NewGuid().ToString("N");
+            var cfg = Cfg();
+            cfg.PushChannel = "webhook";
+            cfg.PushWebhook = "http://127.0.0.1:18891" + hook;
+            Ui2.SaveHoldings(new Holdings.Item { Code = "sz000858", Name = "五粮液", Cost = 120, Qty = 100, StopPrice = 99999, PushPhone = true });
+            try
+            {
+                var f = Open(cfg);
+                var log = (ListView)typeof(MainForm).GetField("_alertLog", Priv).GetValue(f);
+                Func<bool> alerted = () => log.Items.Cast<ListViewItem>().Any(i => i.SubItems[1].Text.StartsWith("[持仓] 五粮液 跌破止损"));
+                AppTests.Pump(alerted, 60000);
+                Assert.True(alerted(), "no holdings alert in 报警日志");
+                f.Close();
+                f.Dispose();
+                string content = null;
+                AppTests.Pump(() => (content = AppTests.Pushed(hook)) != null, 15000);
+                Assert.Contains("lanlero 持仓跌破止损 五粮液", content);
+            }
+            finally { Ui2.SaveHoldings(); }
         }
 
         [Fact]
