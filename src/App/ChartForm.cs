@@ -1519,6 +1519,13 @@ namespace ChanAlert.App
                 if (_panMoved) Invalidate();
             }
 
+            // 左右键默认是对话框键（移焦点），要声明为输入键才会到 OnKeyDown
+            protected override bool IsInputKey(Keys keyData)
+            {
+                Keys k = keyData & Keys.KeyCode;
+                return k == Keys.Left || k == Keys.Right || k == Keys.NumPad4 || k == Keys.NumPad6 || base.IsInputKey(keyData);
+            }
+
             protected override void OnKeyDown(KeyEventArgs e)
             {
                 base.OnKeyDown(e);
@@ -1758,7 +1765,7 @@ namespace ChanAlert.App
             }
             void DrawLine(Graphics g, double[] arr, int start, int total, FuncX fx, YMap map, Color c, int plotW)
             {
-                if (arr == null || arr.Length < total) return;
+                if (arr == null || arr.Length < total || total - start < 2) return;
                 var pts = new PointF[total - start];
                 for (int i = start; i < total; i++) pts[i - start] = new PointF(fx.X(i), map(arr[i]));
                 using (var pen = new Pen(c, 1.1f)) g.DrawLines(pen, pts);

@@ -45,7 +45,6 @@ namespace ChanAlert.App
                 Text = "双击一行可以【开 / 关】这个数据源。被关掉的源在取数时直接跳过，不会拖慢速度。\r\n"
                      + "取数顺序就是下面的排列顺序：前面拿不到才轮到后面（自动容灾）。",
             };
-            Controls.Add(_hint);
 
             _lv = new ListView
             {
@@ -88,11 +87,11 @@ namespace ChanAlert.App
             _btnClose.Click += delegate { Close(); };
             bar.Controls.Add(_btnTest); bar.Controls.Add(_btnSelf); bar.Controls.Add(_btnAll); bar.Controls.Add(_btnNone); bar.Controls.Add(_btnClose);
 
-            // Docking resolves in reverse z-order, so the Fill list view takes whatever space is
-            // left once the bar and log have docked at the bottom. The label was added earlier and
-            // docks at the top. Adding the Fill control before the other docked controls keeps it
-            // from covering them.
+            // Docking resolves in reverse z-order (the last added docks first), so the Fill list
+            // view, added first, takes only the space left once the log and bar have docked at
+            // the bottom and the label at the top.
             Controls.Add(_lv);
+            Controls.Add(_hint);
             Controls.Add(bar);
             Controls.Add(_log);
 

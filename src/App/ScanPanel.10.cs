@@ -99,8 +99,8 @@ namespace ChanAlert.App
                 // be matched.
                 LoadHistRangeCache();                       // 叠加加载缓存的区间数据, 不重算
                 BuildHistRun(recs);                        // 连续入选编号
-                RebuildHistList();
                 _histLoaded = true;
+                RebuildHistList();
             }
             catch (Exception _ex) { ErrLog.Note("ScanPanel.ReloadTailHist", _ex); }
             finally { _histBusy = false; }

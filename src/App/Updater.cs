@@ -300,8 +300,8 @@ namespace ChanAlert.App
         {
             try
             {
-                var p = Process.GetCurrentProcess();
-                if (p != null && p.MainModule != null) return p.MainModule.FileName;
+                // 程序自己的 EXE；Mono 下进程主模块是运行时 mono-sgen
+                return Application.ExecutablePath;
             }
             catch { }
             return "";

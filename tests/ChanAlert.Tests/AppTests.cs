@@ -280,5 +280,24 @@ namespace ChanAlert.Tests
             Assert.All(lei, l => Assert.True(ChartSignalPresentation.Derived(l.Value.Kind)));
             Assert.Empty(SegmentSignalLabel.ForDisplay(null, false, true, true));
         }
+
+        [Fact]
+        public void ChartWithOneVisibleBarPaints()
+        {
+            using (var f = new ChartForm("sh600519", "", _s.Cfg))
+            {
+                f.Show();
+                Pump(() => f.Bars != null && f.Bars.Count > 0 && !f.IsLoading, 30000);
+                // 显示根数 re-applies on every keystroke: typing 150 shows 1 bar first
+                All(f).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripComboBox>()).First(c => c.Items.Contains("全部")).Text = "1";
+                Assert.Equal(1, f.VisibleCount);
+                var panel = All(f).OfType<ChartForm.ChartPanel>().Single();
+                using (var bmp = new System.Drawing.Bitmap(panel.Width, panel.Height))
+                using (var g = System.Drawing.Graphics.FromImage(bmp))
+                    typeof(Control).GetMethod("OnPaint", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .Invoke(panel, new object[] { new PaintEventArgs(g, panel.ClientRectangle) });
+                f.Close();
+            }
+        }
     }
 }

@@ -131,6 +131,24 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
+        public void EmptyNShapeHistoryShowsItsEmptySummary()
+        {
+            string home = Environment.GetEnvironmentVariable("CHANALERT_HOME"), archive = ScanHistory.GetPath();
+            string empty = Path.Combine(Path.GetTempPath(), "chanalert-nhist-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(empty);
+            using (var h = new SpHost())
+                try
+                {
+                    // no archived 龙头 days and no cloud cache
+                    Environment.SetEnvironmentVariable("CHANALERT_HOME", empty);
+                    ScanHistory.SetPath(Path.Combine(empty, "scan_history.tsv"));
+                    h.P.ReloadTailHist();
+                    Assert.Equal("暂无历史记录（14:50 尾盘判定后自动记一笔）", h.F<Label>("_lblHistSum").Text);
+                }
+                finally { Environment.SetEnvironmentVariable("CHANALERT_HOME", home); ScanHistory.SetPath(archive); }
+        }
+
+        [Fact]
         public void WeakStrongFindsTheWatchedStockThatGapsUp()
         {
             using (var h = new SpHost("sh603986"))
