@@ -24,10 +24,13 @@ namespace ChanAlert.App
             try
             {
                 // wParam is the mask and lParam the value. Setting both to the flag turns double
-                // buffering on and leaves other extended styles as they are. Reading Handle
-                // creates it if needed.
-                SendMessage(lv.Handle, LVM_SETEXTENDEDLISTVIEWSTYLE,
+                // buffering on and leaves other extended styles as they are. The style is sent
+                // once the handle exists: reading Handle earlier would create the list's window
+                // before it has a parent.
+                Action send = () => SendMessage(lv.Handle, LVM_SETEXTENDEDLISTVIEWSTYLE,
                     (IntPtr)LVS_EX_DOUBLEBUFFER, (IntPtr)LVS_EX_DOUBLEBUFFER);
+                if (lv.IsHandleCreated) send();
+                else lv.HandleCreated += (s, e) => { try { send(); } catch { /* ignore */ } };
                 // SetStyle is protected on Control, so it can only be reached by reflection. Any
                 // failure in either step leaves the list unbuffered.
                 typeof(Control).GetMethod("SetStyle",

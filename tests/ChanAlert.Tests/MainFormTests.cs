@@ -222,6 +222,27 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
+        public void ScanPagesWithTipsSitInsideTheirTabControl()
+        {
+            using (var f = Open(Cfg()))
+            {
+                ((ScanPanel)typeof(MainForm).GetField("_scan", Priv).GetValue(f)).Unlocked = true; // 全功能版已解锁
+                var main = f.Controls.OfType<TabControl>().Single();
+                main.SelectedTab = main.TabPages.Cast<TabPage>().First(p => p.Text == "选股");
+                Application.DoEvents();
+                var tabs = AppTests.All(f).OfType<TabControl>().First(t => t.TabPages.Cast<TabPage>().Any(p => p.Text == "涨停监控"));
+                foreach (var name in new[] { "今日精选", "涨停监控", "N字股尾盘低吸", "N字股监控", "云端历史" })
+                {
+                    var page = tabs.TabPages.Cast<TabPage>().First(p => p.Text == name);
+                    tabs.SelectedTab = page;
+                    Application.DoEvents();
+                    Assert.True(tabs.PointToScreen(page.Location) == page.PointToScreen(Point.Empty), name);
+                }
+                f.Close();
+            }
+        }
+
+        [Fact]
         public void EachMenuItemOpensItsWindow()
         {
             var cfg = Cfg();
