@@ -252,6 +252,11 @@ namespace ChanAlert.App
 
             int boards = market.Count;
             // 找出所有板块都有数据的公共日期段
+            Dictionary<string, int> dayCnt = new Dictionary<string, int>();
+            foreach (List<KBar> s in market)
+                foreach (KBar kb in s) { int c; dayCnt.TryGetValue(kb.Day, out c); dayCnt[kb.Day] = c + 1; }
+            for (int i = 0; i < boards; i++)
+                market[i] = market[i].FindAll(delegate(KBar kb) { return dayCnt[kb.Day] == boards; });
             int minLen = market[0].Count;
             // The shortest series sets the range every board can be indexed over.
             for (int i = 1; i < boards; i++) if (market[i].Count < minLen) minLen = market[i].Count;
