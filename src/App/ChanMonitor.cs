@@ -41,7 +41,7 @@ namespace ChanAlert.App
 
         Dictionary<string, ChanEngine> _engines = new Dictionary<string, ChanEngine>();
 
-        Thread _thread;
+        volatile Thread _thread;
         volatile bool _running;
         volatile bool _pause;
         volatile bool _refreshNow;
@@ -274,10 +274,16 @@ namespace ChanAlert.App
         public void Resume() { _pause = false; _refreshNow = true; SetStatus("监控中"); }
         public void RefreshNow() { _refreshNow = true; }
 
+        /// <summary>当前线程是否仍是本次启动的监控线程</summary>
+        private bool LoopAlive()
+        {
+            return _running && _thread == Thread.CurrentThread;
+        }
+
         void Loop()
         {
             SetStatus("启动中...");
-            while (_running)
+            while (LoopAlive())
             {
                 try
                 {
@@ -292,7 +298,7 @@ namespace ChanAlert.App
                 }
                 catch (Exception ex) { SetStatus("异常: " + ex.Message); }
                 // 小步睡眠，响应停止/强制刷新
-                for (int i = 0; i < 10 && _running; i++) Thread.Sleep(200);
+                for (int i = 0; i < 10 && LoopAlive(); i++) Thread.Sleep(200);
             }
             SetStatus("已停止");
         }
@@ -357,7 +363,7 @@ namespace ChanAlert.App
             int step = 0;
             foreach (var it in items)
             {
-                while (!_running) return;
+                while (!LoopAlive()) return;
                 while (_pause && _running) Thread.Sleep(200); // 暂停时完全让开CPU/磁盘
                 StockState st; lock (_sync) { _states.TryGetValue(it.Code, out st); }
                 if (st == null) continue;
@@ -368,7 +374,7 @@ namespace ChanAlert.App
                 eng.Cfg = chanCfg;
                 foreach (var p in periods)
                 {
-                    if (!_running) return;
+                    if (!LoopAlive()) return;
                     step++;
                     _progress = string.Format("{0}/{1} {2} {3}", step, totalSteps, it.PureCode, Periods.Name(p));
 
