@@ -162,10 +162,10 @@ namespace ChanAlert.App
                 if (fixedEnd || liveEnd)
                 {
                     Point end = End(node);
-                    // An anchor that lands on a bar later than the confirmation time is rejected,
-                    // and the plain signal position is used instead.
+                    // An anchor that lands on no bar, or on a bar later than the confirmation time,
+                    // is rejected, and the plain signal position is used instead.
                     if (signal.ConfirmedAt != DateTime.MinValue &&
-                        result.Bars[end.Index].Time > signal.ConfirmedAt)
+                        (end.Index < 0 || result.Bars[end.Index].Time > signal.ConfirmedAt))
                         return fallback;
                     return end;
                 }
