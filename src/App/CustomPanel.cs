@@ -148,8 +148,8 @@ namespace ChanAlert.App
         }
 
         /// <summary>
-        /// Rebuilds every grid row from the saved list; the grid row index matches the _codes
-        /// index, which the refresh loops rely on.
+        /// Rebuilds every grid row from the saved list; each row's Tag holds its code, which the
+        /// refresh loops rely on.
         /// </summary>
         void LoadList()
         {
@@ -278,7 +278,8 @@ namespace ChanAlert.App
                                         // With no valid quote the change counts as 0, which puts
                                         // the verdict in the flat branch.
                                         double chg = q != null && q.Valid ? q.ChangePct : 0;
-                                        _funds[kv.Key] = JudgFund(kv.Value, chg);
+                                        string fk = MarketData.Normalize(kv.Key);
+                                        _funds[fk.Length > 0 ? fk : kv.Key] = JudgFund(kv.Value, chg);
                                     }
                                     FillFundCells();
                                 }
@@ -459,7 +460,7 @@ namespace ChanAlert.App
             for (int i = 0; i < _grid.Items.Count && i < _codes.Count; i++)
             {
                 var it = _grid.Items[i];
-                string code = _codes[i];
+                string code = (string)it.Tag;
                 FundVerdict v;
                 if (!_funds.TryGetValue(code, out v) || !v.Ok)
                 {
@@ -493,7 +494,7 @@ namespace ChanAlert.App
             for (int i = 0; i < _grid.Items.Count && i < _codes.Count; i++)
             {
                 var it = _grid.Items[i];
-                string code = _codes[i];
+                string code = (string)it.Tag;
                 {
                     Quote qn;
                     _quotes.TryGetValue(code, out qn);

@@ -171,7 +171,7 @@ namespace ChanAlert.Tests
         {
             string keep = _s.Cfg.CustomCodes;
             long amt = _s.Cfg.BigOrderAmount; bool on = _s.Cfg.BigOrderEnabled;
-            _s.Cfg.SetCustomList(new List<string> { "sz002230" });
+            _s.Cfg.SetCustomList(new List<string> { "sz002230", "sh600519" });
             _s.Cfg.BigOrderAmount = 500000;
             _s.Cfg.BigOrderEnabled = true;
             try
@@ -183,15 +183,21 @@ namespace ChanAlert.Tests
                     StandIns.StopTimersOnDispose(form);
                     form.Show();
                     var grid = F<ListView>(p, "_grid");
-                    Assert.True(Pump(() => { p.Tick(); return grid.Items.Count > 0 && (grid.Items[0].SubItems[4].Text + grid.Items[0].SubItems[5].Text).Trim('0').Length > 0; }, 30000));
+                    // A click on 代码 sorts the rows, so sh600519 comes first.
+                    typeof(ListView).GetMethod("OnColumnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new ColumnClickEventArgs(0) });
+                    Assert.Equal("sh600519", grid.Items[0].Text);
+                    ListViewItem row = grid.Items[1];
+                    Assert.True(Pump(() => { p.Tick(); return row.SubItems[1].Text != row.Text && (row.SubItems[4].Text + row.SubItems[5].Text).Trim('0').Length > 0; }, 30000));
+                    Assert.Equal("科大讯飞", row.SubItems[1].Text);
+                    Assert.Equal("贵州茅台", grid.Items[0].SubItems[1].Text);
                     long buy, sell;
                     BigOrderFeed.DayTotals("sz002230", out buy, out sell);
                     Assert.True(buy + sell > 0);
-                    Assert.Equal(BigOrderFeed.Money(buy), grid.Items[0].SubItems[4].Text);
-                    Assert.Equal(BigOrderFeed.Money(buy - sell), grid.Items[0].SubItems[6].Text.TrimStart('+'));
+                    Assert.Equal(BigOrderFeed.Money(buy), row.SubItems[4].Text);
+                    Assert.Equal(BigOrderFeed.Money(buy - sell), row.SubItems[6].Text.TrimStart('+'));
                     var day = StubDay.Rows("sz002230");
                     double lo = day.Skip(day.Count - 2).Min(x => x[2]), hi = day.Skip(day.Count - 2).Max(x => x[1]);
-                    foreach (ListViewItem it in F<ListView>(p, "_tape").Items)
+                    foreach (ListViewItem it in F<ListView>(p, "_tape").Items.Cast<ListViewItem>().Where(x => x.SubItems[1].Text == "sz002230"))
                         Assert.InRange(double.Parse(it.SubItems[6].Text), lo, hi);
                 }
             }
