@@ -997,9 +997,10 @@ namespace ChanAlert.App
                         lock (_lk) { _snap[kv.Key] = cur; _snapV3[kv.Key] = pctWeight; }
                         continue;
                     }
-                    // The old baseline is kept on a source switch, so the next round that matches
-                    // the old source can still be compared.
-                    skipCnt++;                    // 数据源不同，本轮不比对，基准保持不变
+                    // On a source switch this round becomes the new baseline, so the next round
+                    // from the same source can be compared.
+                    lock (_lk) { _snap[kv.Key] = cur; _snapV3[kv.Key] = pctWeight; }
+                    skipCnt++;                    // 数据源不同，本轮不比对，改用本轮作基准
                 }
                 try
                 {
