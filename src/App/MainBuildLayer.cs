@@ -482,7 +482,9 @@ namespace ChanAlert.App
                 int barIndex = FindBarDay(bars, key, period);
                 if (barIndex < 0 || !IsLowZone(bars, barIndex, period) || !HasPriceSupport(bars[barIndex])) continue;
                 used.Add(key);
-                bool live = flow.Day.Date == DateTime.Today && DateTime.Now.TimeOfDay < TimeSpan.FromHours(15);
+                bool live = period == ChanAlert.Data.Period.Week
+                    ? !IsClosed(flow.Day, period, DateTime.Now)
+                    : flow.Day.Date == DateTime.Today && DateTime.Now.TimeOfDay < TimeSpan.FromHours(15);
                 output.Add(new MainBuildMark
                 {
                     Kind = ChanAlert.App.MainBuildMarkKind.MainBuild, BarIndex = barIndex, Time = bars[barIndex].Time,
