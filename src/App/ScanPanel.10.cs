@@ -373,7 +373,7 @@ namespace ChanAlert.App
                                 if (rngSet || !need) _histRangeDone[key] = true;
                             }
                             // f[15]=5日均价; f[16]/f[17]="1"/"0"/""
-                            if (double.TryParse(f[WarmMinute], out ma5v)) _histMa5B[key] = ma5v;
+                            if (double.TryParse(f[15], out ma5v)) _histMa5B[key] = ma5v;
                             bool a5; if (bool.TryParse(f[16] == "1" ? "true" : "false", out a5)) _histAbove5B[key] = a5;
                             bool u5; if (bool.TryParse(f[17] == "1" ? "true" : "false", out u5)) _histMa5UpB[key] = u5;
                         }
