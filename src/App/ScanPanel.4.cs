@@ -97,9 +97,9 @@ namespace ChanAlert.App
                     if (it.SubItems[8].Text != tx)
                     {
                         Ui.SetText(it.SubItems[8], tx);
-                        Ui.SetFore(it.SubItems[7], av < 5e6 ? Color.DimGray
+                        Ui.SetFore(it.SubItems[8], av < 5e6 ? Color.DimGray
                             : (f.MainNet > 0 ? BuyColor : SellColor));
-                        Ui.SetFont(it.SubItems[7], _fBoldHist);
+                        Ui.SetFont(it.SubItems[8], _fBoldHist);
                     }
                     // The stored pick is updated even when the text is unchanged, so it stays
                     // current for re-ranking.

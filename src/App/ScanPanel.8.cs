@@ -279,8 +279,8 @@ namespace ChanAlert.App
                     it.SubItems[k].BackColor = RiskBack;
                     if (k >= 4) it.SubItems[k].ForeColor = RiskFore; // 第 4 列起改用风险前景色
                 }
-            // This is set after the risk loop, so the fund colour wins over RiskFore on column 7.
-            it.SubItems[7].ForeColor = FundCellColor(p); it.SubItems[7].Font = _fBoldHist; // 资金流向列加粗
+            // This is set after the risk loop, so the fund colour wins over RiskFore on column 8.
+            it.SubItems[8].ForeColor = FundCellColor(p); it.SubItems[8].Font = _fBoldHist; // 资金流向列加粗
             PaintBigCells(it, p);
             lv.Items.Add(it);
         }
