@@ -459,7 +459,7 @@ namespace ChanAlert.App
             if (_bigDay != day)
             {
                 _bigDay = day;
-                _bigBuy.Clear(); _bigSell.Clear(); _bigLast.Clear();
+                lock (_bigLastAmt) { _bigBuy.Clear(); _bigSell.Clear(); _bigLast.Clear(); }
                 lock (_bigLastAmt) _bigLastAmt.Clear();
                 for (int i = 0; i < _bigCodes.Count; i++) Data.BigOrderFeed.ResetDay(_bigCodes[i]);
                 _bigRound = 0;
