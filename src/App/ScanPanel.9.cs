@@ -268,7 +268,7 @@ namespace ChanAlert.App {
    int i = 0;
    while (i < s.Length && !char.IsDigit(s[i]) && s[i] != '-' && s[i] != '.') i++;
    StringBuilder sb = new StringBuilder();
-   while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.')) { sb.Append(s[i]); i++; }
+   while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.' || (s[i] == '-' && sb.Length == 0))) { sb.Append(s[i]); i++; }
    double v = 0; double.TryParse(sb.ToString(), out v); return v;
   }
   private static string HistKey(string date, string code) { return date + "|" + code; }
