@@ -386,11 +386,11 @@ namespace ChanAlert.App
             PaintCloudPerformanceRow(row, value, _cloudPerformanceFailed.Contains(key));
         }
 
-        // 只重绘已缓存数值，不重新抓取行情。
+        // 重绘已缓存数值，并续起下一批待核对行情。
         private void RefreshCloudPerformanceCells()
         {
             if (_lvCloud == null || _lvCloud.IsDisposed) return;
-            // The rows are only repainted from the caches here; nothing is fetched.
+            // The rows are repainted from the caches here; the next pending batch starts below.
             using (new ListViewport(_lvCloud, ListViewport.Key))
             {
                 _lvCloud.BeginUpdate();
@@ -398,6 +398,7 @@ namespace ChanAlert.App
                 finally { _lvCloud.EndUpdate(); ListSort.LiveTouch(_lvCloud); }
             }
             UpdateCloudPerformanceStatus();
+            EnsureCloudPerformance();
         }
 
         private void UpdateCloudPerformanceStatus()
