@@ -173,7 +173,7 @@ namespace ChanAlert.App
             {
                 // Restore comes before save: in light mode MemoSave is a no-op, in dark mode
                 // MemoRestore is, so each call does only its own half.
-                bool lvMemo = MemoRestore(lv, (b, f) => { if (b.A != 0) lv.BackColor = b; });
+                bool lvMemo = MemoRestore(lv, (b, f) => { if (b.A != 0) lv.BackColor = b; if (f.A != 0) lv.ForeColor = f; });
                 MemoSave(lv, lv.BackColor, lv.ForeColor);
                 if (!lvMemo)
                 {
