@@ -179,9 +179,11 @@ namespace ChanAlert.Core
                 used[i][6] = true;
             }
             int[] ap = AlignPos[ver - 1];
+            // Only centres inside a finder corner are skipped; those on the timing lines are placed.
             foreach (int r in ap)
                 foreach (int c in ap)
-                    if (!used[r][c]) PlaceAlign(matrix, used, r, c, size);
+                    if (!(r < 9 && (c < 9 || c > size - 9) || r > size - 9 && c < 9))
+                        PlaceAlign(matrix, used, r, c, size);
             // This module is always dark and is set again after each format write.
             matrix[size - 8][8] = true; // dark module
             used[size - 8][8] = true;
@@ -529,7 +531,8 @@ namespace ChanAlert.Core
             int[] ap = AlignPos[version - 1];
             foreach (int ar in ap)
                 foreach (int ac in ap)
-                    if (!used[ar][ac]) PlaceAlign(m, used, ar, ac, size);
+                    if (!(ar < 9 && (ac < 9 || ac > size - 9) || ar > size - 9 && ac < 9))
+                        PlaceAlign(m, used, ar, ac, size);
             used[size - 8][8] = true;
             ReserveFormat(used, size);
             if (version >= 7) ReserveVersion(used, size);
