@@ -266,10 +266,13 @@ namespace ChanAlert.Data {
                     if(progress!=null)progress(string.Format("历史涨停读【磁盘缓存】{0} 条（重启后不用重扫）",hist.Count));
                 }else{
                     if(progress!=null)progress(string.Format("扫历史涨停 0/{0} ...（这一步几十秒，当天只会扫一次）",needScan.Count));
-                    hist=ScanHistory(needScan,days,progress);
-                    lock(_histLock){_histCache=hist;_histDay=DateTime.Now.Date;_histAt=DateTime.Now;
-                        _histSkipStar=skipStar;_histDays=days;}
-                    SaveDisk(DateTime.Now.Date,skipStar,days,hist);
+                    bool complete;
+                    hist=ScanHistory(needScan,days,progress,out complete);
+                    if(complete){
+                        lock(_histLock){_histCache=hist;_histDay=DateTime.Now.Date;_histAt=DateTime.Now;
+                            _histSkipStar=skipStar;_histDays=days;}
+                        SaveDisk(DateTime.Now.Date,skipStar,days,hist);
+                    }
                 }
             }
             outp.AddRange(hist);
@@ -300,14 +303,15 @@ namespace ChanAlert.Data {
         }
 
         /// <summary>历史涨停部分：从近 N 天的 K 线里挑出收盘涨幅达到涨停幅度的那些。</summary>
-        static List<LiveZt> ScanHistory(List<string> codes,int days,Action<string> progress){
+        static List<LiveZt> ScanHistory(List<string> codes,int days,Action<string> progress,out bool complete){
             List<LiveZt> bag=new List<LiveZt>();
+            complete=codes==null||codes.Count==0;
             if(codes==null||codes.Count==0)return bag;
 
             // 多拉几天：周末/假期算进交易日里，少拉一天就少最早那天
             int bars=days+5;
             object lk=new object();
-            int next=-1,done=0;
+            int next=-1,done=0,failed=0;
 
             // 8 线程并发拉日线。
             int workers=8;
@@ -326,6 +330,7 @@ namespace ChanAlert.Data {
                         try{
                             string src;
                             List<Bar> k=Tdx7709.GetKline(pure,Period.Day,bars,out src);
+                            if(k==null&&Interlocked.Increment(ref failed)==1)ErrLog.Note("FastZtScan.扫历史 "+code+": "+src);
                             if(k!=null&&k.Count>1){
                                 double lim=10;try{lim=ZtGene.LimitPct(pure);}catch{}
                                 if(lim<=0)lim=10;
@@ -355,7 +360,9 @@ namespace ChanAlert.Data {
                                     lock(lk){bag.AddRange(local);}
                                 }
                             }
-                        }catch{}
+                        }catch(Exception ex){
+                            if(Interlocked.Increment(ref failed)==1)ErrLog.Note("FastZtScan.扫历史",ex);
+                        }
                         lock(lk){
                             done++;
                             if(progress!=null&&(done%400==0||done==codes.Count))
@@ -370,6 +377,7 @@ namespace ChanAlert.Data {
             // Each join waits at most 300 seconds. A worker still running after that keeps adding
             // to the returned list under the lock while the caller uses it.
             for(int i=0;i<ws.Count;i++)try{ws[i].Join(300000);}catch{}
+            lock(lk){complete=failed==0&&done==codes.Count;}
             return bag;
         }
     }
