@@ -112,7 +112,11 @@ namespace ChanAlert.Data
                     Ws(); if (i >= s.Length) break;
                     if (s[i] == ']') { i++; break; }
                     if (s[i] == ',') { i++; continue; }
-                    j.Arr.Add(Value());
+                    int st = i;
+                    Js v = Value();
+                    // Stray characters that start no value are skipped one at a time.
+                    if (i == st) { i++; continue; }
+                    j.Arr.Add(v);
                 }
                 return j;
             }
