@@ -174,13 +174,15 @@ namespace ChanAlert.Data
                 }
 
                 // 2. 拉买方 + 卖方
-                list.AddRange(FetchTable(date, "RPT_BILLBOARD_DAILYDETAILSBUY",  true));
+                var buyRows  = FetchTable(date, "RPT_BILLBOARD_DAILYDETAILSBUY",  true);
+                var sellRows = FetchTable(date, "RPT_BILLBOARD_DAILYDETAILSSELL", false);
+                list.AddRange(buyRows);
                 // Buy rows are added before sell rows, so the returned list keeps that order for
                 // callers.
-                list.AddRange(FetchTable(date, "RPT_BILLBOARD_DAILYDETAILSSELL", false));
+                list.AddRange(sellRows);
 
                 // 3. 落盘
-                if (list.Count > 0 && !string.IsNullOrEmpty(path))
+                if (buyRows.Count > 0 && sellRows.Count > 0 && !string.IsNullOrEmpty(path))
                     SaveCache(path, list);
             }
             catch (Exception ex) { ErrLog.Note("LhbFeed.Fetch", ex); }
@@ -447,7 +449,7 @@ namespace ChanAlert.Data
                     }
                     g.Seats.Add(s);
                     if (s.IsBuy) g.BuyTotal  += s.Buy;
-                    else         g.SellTotal += s.Buy + s.Sell;
+                    else         g.SellTotal += s.Sell;
                     g.NetTotal += s.Net;
                     if (s.IsHot)
                     {
