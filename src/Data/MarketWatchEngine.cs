@@ -1132,6 +1132,9 @@ namespace ChanAlert.Data
         {
             if (s==null || s.Price<=0 || s.PreClose<=0 || string.IsNullOrEmpty(s.Pure) || s.Pure.Length!=6) return false;
             char c=s.Pure[0];
+            string code=s.Code ?? "";
+            if (code.StartsWith("sh", StringComparison.OrdinalIgnoreCase) && c=='0') return false;
+            if (code.StartsWith("sz", StringComparison.OrdinalIgnoreCase) && s.Pure.StartsWith("39", StringComparison.Ordinal)) return false;
             return c=='0' || c=='3' || c=='6' || c=='4' || c=='8' || c=='9';
         }
 
