@@ -260,9 +260,10 @@ namespace ChanAlert.Data
                 // free.
                 if (!Monitor.TryEnter(s.Lock, 200)) continue;
                 bool leased = false;
+                bool fresh = s.Stream == null || s.Tcp == null || !s.Tcp.Connected;
                 try
                 {
-                    if (s.Stream == null || s.Tcp == null || !s.Tcp.Connected)
+                    if (fresh)
                         Connect(s);
                     else
                         Heartbeat(s);
@@ -278,6 +279,7 @@ namespace ChanAlert.Data
                     // A slot that failed to connect or heartbeat is closed so that the next lease
                     // reconnects it from scratch.
                     CloseSlot(s);
+                    if (fresh) break;
                 }
                 finally
                 {
@@ -1052,8 +1054,10 @@ namespace ChanAlert.Data
                     if (ticks.Count != 0) break;
                     return null;
                 }
-                int parsed = ParseTicks(data, ticks);
+                List<Tick> pageTicks = new List<Tick>();
+                int parsed = ParseTicks(data, pageTicks);
                 if (parsed == 0) break;
+                ticks.InsertRange(0, pageTicks);
                 start += parsed;
                 // A short page means there are no more ticks.
                 if (parsed < want) break;
@@ -1063,9 +1067,9 @@ namespace ChanAlert.Data
                 if (err == null) err = "7709 逐笔返回空";
                 return null;
             }
-            // Surplus ticks are cut from the end of the list.
+            // Surplus ticks are cut from the start of the list, keeping the newest.
             if (ticks.Count > count)
-                ticks.RemoveRange(count, ticks.Count - count);
+                ticks.RemoveRange(0, ticks.Count - count);
             return ticks;
         }
 
@@ -1166,10 +1170,10 @@ namespace ChanAlert.Data
                 List<Bar> bars = GetKlinePage(pure6, Period.M1, page * 150, 150, out err);
                 if (bars == null || bars.Count == 0) break;
                 // Within a page, bars run from oldest to newest. A requested day later than the
-                // newest bar cannot appear, so null is returned.
+                // newest bar cannot appear, so paging stops.
                 DateTime oldest = bars[0].Time.Date;
                 DateTime newest = bars[bars.Count - 1].Time.Date;
-                if (day.Date > newest) return null;
+                if (day.Date > newest) break;
                 for (int i = 0; i < bars.Count; i++)
                 {
                     if (bars[i].Time.Date == day.Date)
