@@ -456,7 +456,8 @@ namespace ChanAlert.Data
             if (needAProbe.Count > 0)
             {
                 if (probe != null) probe(string.Format("正在识别 {0} 个未知市场代码...", needAProbe.Count));
-                resolvedViaProbe = ProbeMarkets(needAProbe);
+                try { resolvedViaProbe = ProbeMarkets(needAProbe); }
+                catch (Exception ex) { res.Message = "解析失败: " + ex.Message; return res; }
             }
             Dictionary<string, string> usCanon = new Dictionary<string, string>();
 
