@@ -85,10 +85,10 @@ namespace ChanAlert.Data
             // lets the next source answer.
             if (day.Date < today.AddDays(-3))
             { err = "同花顺分时只给当天(" + day.ToString("MM-dd") + ")，历史分钟线交给腾讯"; return null; }
-            // Field returns the first "data": it finds. The outer "data":{ is not quoted and has
-            // no comma before its '}', so the string branch is not taken. It takes the raw text up
-            // to the next ',' or '}' instead of the inner minute string.
-            string data = Field(body, "data");
+            // The search for the inner minute string starts after the outer "data":{, so Field
+            // reads the quoted inner "data": value rather than the outer object.
+            int outerData = body.IndexOf("\"data\":{");
+            string data = Field(outerData >= 0 ? body.Substring(outerData + 8) : body, "data");
             if (string.IsNullOrEmpty(data)) { NoteFail(); err = "同花顺分时 data 为空"; return null; }
 
             List<Bar> raw = ParseMinutes(data, day);
