@@ -178,17 +178,18 @@ namespace ChanAlert.Data
                             }
                             // 按日期顺序算 Boards（第一个涨停=1，下一个交易日还涨停=2，……）
                             hits.Sort(delegate(LiveZt a, LiveZt b2) { return a.Date.CompareTo(b2.Date); });
+                            Dictionary<DateTime, int> barIdx = new Dictionary<DateTime, int>();
+                            for (int b = 0; b < k.Count; b++) barIdx[k[b].Time.Date] = b;
                             for (int h = 0; h < hits.Count; h++)
                             {
                                 int board = 1;
                                 for (int j = h - 1; j >= 0; j--)          // 往前连续涨停才递增
                                 {
-                                    // Boards count back through consecutive limit days: a Friday
-                                    // hit followed by a Monday hit is a 3-day gap and still
-                                    // counts, while a gap of 5 or more days resets the run.
-                                    double gap = (hits[j + 1].Date - hits[j].Date).TotalDays;
-                                    // 中间隔了超过 4 天就不算连续（长假/停牌复牌）
-                                    if (gap > 0 && gap <= 4) board++;
+                                    // Boards count back through limit days on adjacent bars of
+                                    // the kline; any trading day in between resets the run.
+                                    int gap = barIdx[hits[j + 1].Date] - barIdx[hits[j].Date];
+                                    // 不是相邻的两根 K 线就不算连续
+                                    if (gap == 1) board++;
                                     else break;
                                 }
                                 hits[h].Boards = board;
