@@ -201,6 +201,7 @@ namespace ChanAlert.Scan {
 			to.BigThreshold = from.BigThreshold; to.BigBuyRatio = from.BigBuyRatio;
 			to.BigBuyCount = from.BigBuyCount; to.BigSellCount = from.BigSellCount;
 			to.Passed = from.Passed; to.Technical = from.Technical; to.HasFund = from.HasFund;
+			to.KindId = from.KindId; to.FundAt = from.FundAt;
 			to.MainBuild = from.MainBuild; to.BottomCatch = from.BottomCatch;
 			to.Complete = from.Complete; to.Sellable = from.Sellable;
 			to.SuspectedBuy1 = from.SuspectedBuy1;
