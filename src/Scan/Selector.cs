@@ -785,6 +785,7 @@ namespace ChanAlert.Scan
                 // old score and no 竞价 tag.
                 if (!quotes.TryGetValue(p.Code, out q) || !q.Valid || q.Open <= 0 || q.PreClose <= 0) continue;
 
+                bool hadAuction = p.HasAuction;
                 p.HasAuction = true;
                 if (q.Valid) { p.Price = q.Price; p.ChangePct = q.ChangePct; }   // 竞价现价覆盖
                 p.OpenPrice = q.Open;
@@ -793,7 +794,7 @@ namespace ChanAlert.Scan
                 p.AuctionPct = (q.Open - q.PreClose) / q.PreClose * 100.0;
 
                 // 原分数留底, 竞价调分单独记
-                p.BaseScore = p.Score;
+                if (!hadAuction) p.BaseScore = p.Score;
 
                 // 去掉上一次的竞价标签, 防止重复
                 p.Reasons.RemoveAll(delegate(string s){ return s.StartsWith("竞价"); });
