@@ -256,14 +256,14 @@ namespace ChanAlert.App
             return fallback;
         }
 
-        private sealed class ks
+        private sealed class SortKeys
         {
             // 升序开关、计量、文本副本
             public string[] txt; public string[] key;
             public bool asc;
             public double[] num; public bool[] okNum;
             public DateTime[] dt; public bool[] okDt;
-            public int bvk(int a, int b)
+            public int CompareNumbers(int a, int b)
             {
                                                                  // 数值列：非数值/空始终落底部，
                                                                  // 不因升序/降序而跑到顶
@@ -274,7 +274,7 @@ namespace ChanAlert.App
                 // ascending, so equal values keep a fixed order across refreshes.
                 return c == 0 ? Tie(a, b, key) : (asc ? c : -c);
             }
-            public int bvl(int a, int b)
+            public int CompareDates(int a, int b)
             {
                 if (okDt[a] != okDt[b]) return okDt[a] ? -1 : 1;
                 if (!okDt[a]) return Tie(a, b, key);
@@ -282,14 +282,14 @@ namespace ChanAlert.App
                 return c == 0 ? Tie(a, b, key) : (asc ? c : -c);
             }
         }
-        private sealed class kt
+        private sealed class TextOrder
         {
-            public ks bvm;
+            public SortKeys Keys;
             public CompareInfo ci;
-            public int bvn(int a, int b)
+            public int Compare(int a, int b)
             {
-                int c = ci.Compare(bvm.txt[a], bvm.txt[b], CompareOptions.None);
-                return c == 0 ? Tie(a, b, bvm.key) : (bvm.asc ? c : -c);
+                int c = ci.Compare(Keys.txt[a], Keys.txt[b], CompareOptions.None);
+                return c == 0 ? Tie(a, b, Keys.key) : (Keys.asc ? c : -c);
             }
         }
 
@@ -360,7 +360,7 @@ namespace ChanAlert.App
             int n = lv.Items.Count;
             if (n < 2) return;
             ListViewItem[] arr = new ListViewItem[n];
-            ks q = new ks();
+            SortKeys q = new SortKeys();
             q.txt = new string[n]; q.key = new string[n];
             for (int i = 0; i < n; i++)
             {
@@ -385,16 +385,16 @@ namespace ChanAlert.App
             q.asc = asc;
             if (mode == 1)
             {
-                Array.Sort(ord, q.bvk);
+                Array.Sort(ord, q.CompareNumbers);
             }
             else if (mode == 2)
             {
-                Array.Sort(ord, q.bvl);
+                Array.Sort(ord, q.CompareDates);
             }
             else
             {
-                kt _qq = new kt(); _qq.bvm = q; _qq.ci = CultureInfo.GetCultureInfo("zh-CN").CompareInfo;
-                Array.Sort(ord, _qq.bvn);
+                TextOrder textOrder = new TextOrder(); textOrder.Keys = q; textOrder.ci = CultureInfo.GetCultureInfo("zh-CN").CompareInfo;
+                Array.Sort(ord, textOrder.Compare);
             }
             bool same = true;
             for (int i = 0; i < n; i++) if (ord[i] != i) { same = false; break; }
