@@ -97,7 +97,7 @@ namespace ChanAlert.Tests
         public void Dispose() { if (_answer != null) _answer.Stop(); Form.Dispose(); }
     }
 
-    /// <summary>The seven scan tabs of the 选股 page (issue 9).</summary>
+    /// <summary>The seven scan tabs of the 选股 page.</summary>
     [Collection("standins")]
     public class ScanPanelTabTests
     {

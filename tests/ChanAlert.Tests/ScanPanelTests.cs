@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ChanAlert.Tests
 {
-    /// <summary>开始选股 and the shared parts of the 选股 page (issue 8).</summary>
+    /// <summary>开始选股 and the shared parts of the 选股 page.</summary>
     [Collection("standins")]
     public class ScanPanelTests
     {
