@@ -58,10 +58,10 @@ namespace ChanAlert.App
         Dictionary<string, string> _watch = new Dictionary<string, string>();
         Dictionary<string, Dictionary<string, EmComboFeed.Pos>> _snap = new Dictionary<string, Dictionary<string, EmComboFeed.Pos>>();
         /// <summary>
-        /// _snapV3 is true when the stored snapshot came from the asset query (percentage weights),
+        /// _snapPctWeight is true when the stored snapshot came from the asset query (percentage weights),
         /// false for Snapshot or detail data. Only snapshots from the same source are diffed.
         /// </summary>
-        Dictionary<string, bool> _snapV3 = new Dictionary<string, bool>();
+        Dictionary<string, bool> _snapPctWeight = new Dictionary<string, bool>();
         /// <summary>
         /// The keys come from ChangeKey and are filled from saved records at load. A change is
         /// reported only when its key was not in the set.
@@ -710,7 +710,7 @@ namespace ChanAlert.App
                         if (snap != null)
                         {
                             // A Snapshot result is not asset-based, so its source flag is false.
-                            lock (_lk) { _snap[z2] = snap; _snapV3[z2] = false; }
+                            lock (_lk) { _snap[z2] = snap; _snapPctWeight[z2] = false; }
                             SaveSnap();
                             _lblStatus.Text = "已监控 " + _watch.Count + " 个组合。基准已取（" + snap.Count + " 只持仓）。";
                         }
@@ -730,7 +730,7 @@ namespace ChanAlert.App
             _watch.Remove(zjzh);
             // The snapshot is dropped with the watch, so adding the account again starts from a
             // fresh baseline. Its keys in _chgKeys are kept.
-            lock (_lk) { _snap.Remove(zjzh); _snapV3.Remove(zjzh); }
+            lock (_lk) { _snap.Remove(zjzh); _snapPctWeight.Remove(zjzh); }
             SaveWatch();
             SaveSnap();
             FillGuru();
@@ -797,7 +797,7 @@ namespace ChanAlert.App
                 foreach (string z in rm)
                 {
                     _watch.Remove(z);
-                    lock (_lk) { _snap.Remove(z); _snapV3.Remove(z); }
+                    lock (_lk) { _snap.Remove(z); _snapPctWeight.Remove(z); }
                 }
                 SaveWatch();
                 SaveSnap();
@@ -971,7 +971,7 @@ namespace ChanAlert.App
                             // The snapshot and its source flag are refreshed even on the flow
                             // path, so a later fall-back to diffing has a current baseline.
                             _snap[kv.Key] = cur;
-                            _snapV3[kv.Key] = pctWeight;
+                            _snapPctWeight[kv.Key] = pctWeight;
                         }
                         continue;
                     }
@@ -979,27 +979,27 @@ namespace ChanAlert.App
 
                     // ★ 取流水失败 → 退化为仓位快照对比；只有上一次也是同一种数据源才比对。
                     Dictionary<string, EmComboFeed.Pos> prev;
-                    bool prevV3;
-                    lock (_lk) { _snap.TryGetValue(kv.Key, out prev); _snapV3.TryGetValue(kv.Key, out prevV3); }
+                    bool prevPctWeight;
+                    lock (_lk) { _snap.TryGetValue(kv.Key, out prev); _snapPctWeight.TryGetValue(kv.Key, out prevPctWeight); }
                     // With no earlier snapshot this round only becomes the baseline and produces
                     // no events.
                     if (prev == null)
                     {
-                        lock (_lk) { _snap[kv.Key] = cur; _snapV3[kv.Key] = pctWeight; }
+                        lock (_lk) { _snap[kv.Key] = cur; _snapPctWeight[kv.Key] = pctWeight; }
                         continue;
                     }
                     // Asset-based holdings carry percentage weights and detail-based ones do not,
                     // so two snapshots are compared only when both came from the same source.
-                    if (prevV3 == pctWeight)
+                    if (prevPctWeight == pctWeight)
                     {
                         List<EmComboFeed.Change> diff = EmComboFeed.DiffSnapshots(kv.Key, kv.Value, prev, cur, totalAssets);
                         if (diff != null && diff.Count > 0) found.AddRange(diff);
-                        lock (_lk) { _snap[kv.Key] = cur; _snapV3[kv.Key] = pctWeight; }
+                        lock (_lk) { _snap[kv.Key] = cur; _snapPctWeight[kv.Key] = pctWeight; }
                         continue;
                     }
                     // On a source switch this round becomes the new baseline, so the next round
                     // from the same source can be compared.
-                    lock (_lk) { _snap[kv.Key] = cur; _snapV3[kv.Key] = pctWeight; }
+                    lock (_lk) { _snap[kv.Key] = cur; _snapPctWeight[kv.Key] = pctWeight; }
                     skipCnt++;                    // 数据源不同，本轮不比对，改用本轮作基准
                 }
                 try
@@ -1335,7 +1335,7 @@ namespace ChanAlert.App
                     {
                         mp = new Dictionary<string, EmComboFeed.Pos>(StringComparer.OrdinalIgnoreCase);
                         // No source flag is stored on disk, so after a restart every loaded
-                        // baseline reads as false (detail source) in _snapV3 lookups.
+                        // baseline reads as false (detail source) in _snapPctWeight lookups.
                         _snap[zjzh] = mp;
                     }
                     EmComboFeed.Pos p = new EmComboFeed.Pos();
@@ -1559,7 +1559,7 @@ namespace ChanAlert.App
                             Dictionary<string, EmComboFeed.Pos> mp = new Dictionary<string, EmComboFeed.Pos>(StringComparer.OrdinalIgnoreCase);
                             for (int i = 0; i < d.Positions.Count; i++) mp[d.Positions[i].Code] = d.Positions[i];
                             // Detail positions form the baseline, flagged as a non-asset source.
-                            lock (_lk) { _snap[zjzh] = mp; _snapV3[zjzh] = false; }
+                            lock (_lk) { _snap[zjzh] = mp; _snapPctWeight[zjzh] = false; }
                             SaveSnap();
                         }
                         FillGuru();
