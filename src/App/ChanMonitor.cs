@@ -379,13 +379,13 @@ namespace ChanAlert.App
                     _progress = string.Format("{0}/{1} {2} {3}", step, totalSteps, it.PureCode, Periods.Name(p));
 
                     // A股且开启主力建仓/抄底信号时：直接拉 60 根层级 K 线，缓存最多 60 秒
-                    bool suspectProfile = Cfg.IsPeriodShown(p)
+                    bool mainBuildScan = Cfg.IsPeriodShown(p)
                         && ChanAlert.Data.Instrument.KindOf(it.Code) == ChanAlert.Data.MarketKind.AShare
                         && (Cfg.IsSignalShown(SignalKind.MainBuild)
                             || Cfg.IsSignalShown(SignalKind.BottomCatch));
                     // For stocks scanned for main-build signals, cache time is capped at 60 s, so
                     // M60/Day/Week also refresh at least about once a minute.
-                    int cacheSec; lock (_sync) { cacheSec = CacheSeconds(p, it.Code); if (suspectProfile) cacheSec = Math.Min(cacheSec, 60); }
+                    int cacheSec; lock (_sync) { cacheSec = CacheSeconds(p, it.Code); if (mainBuildScan) cacheSec = Math.Min(cacheSec, 60); }
                     DateTime last;
                     bool need;
                     lock (_sync)
@@ -396,7 +396,7 @@ namespace ChanAlert.App
 
                     // 按周期默认条数取 K 线；主力建仓层级扫描使用 60 根内部窗口。
                     int limit = Periods.DefaultLimit(p);
-                    List<Bar> bars = suspectProfile ? MarketData.GetKline(it.Code, p, limit, 60)
+                    List<Bar> bars = mainBuildScan ? MarketData.GetKline(it.Code, p, limit, 60)
                                                     : MarketData.GetKline(it.Code, p, limit);
                     // With under 20 bars, LastFetch is left unchanged, so the next cycle retries
                     // this period at once instead of waiting out the cache.
@@ -993,10 +993,10 @@ namespace ChanAlert.App
                 else
                 {
                     // lastT 是之前交易日的：今天开盘已过至少一个周期才算过期
-                    int barsPassed = SessionMinutes(now);
+                    int sessionMinutes = SessionMinutes(now);
                     // A bar from an earlier day is stale once a full period of today's session has
                     // passed. At 9:40 SessionMinutes is 10, so M15 is not stale yet but M5 is.
-                    if (barsPassed < mins) return false;
+                    if (sessionMinutes < mins) return false;
                     return true;
                 }
             }
@@ -1063,11 +1063,11 @@ namespace ChanAlert.App
         void TryResonance(StockState st, List<Period> periods, Dictionary<Period, Signal> sigs, bool buy)
         {
             if (periods.Count < 2) return;
-            bool allConfirmed = true;
+            bool allRecorded = true;
             // When every signal in the group was already journaled, nothing new resonates and no
             // combined alert fires.
-            foreach (var p in periods) { if (sigs[p].RecordedAt == DateTime.MinValue) allConfirmed = false; }
-            if (allConfirmed) return;
+            foreach (var p in periods) { if (sigs[p].RecordedAt == DateTime.MinValue) allRecorded = false; }
+            if (allRecorded) return;
             periods.Sort();
 
             var key = new StringBuilder();
@@ -1077,11 +1077,11 @@ namespace ChanAlert.App
             foreach (var p in periods)
                 key.Append('|').Append(p).Append('@').Append(sigs[p].EventTime.ToString("yyyyMMddHHmm"));
 
-            string ks = key.ToString();
+            string resonanceKey = key.ToString();
             lock (_sync)
             {
-                if (_seenResonance.Contains(ks)) return;
-                _seenResonance.Add(ks);
+                if (_seenResonance.Contains(resonanceKey)) return;
+                _seenResonance.Add(resonanceKey);
             }
 
             // 以优先级最高的信号为锚（同级取排序靠前的周期）

@@ -1974,10 +1974,10 @@ namespace ChanAlert.App
                 // The visible window is recorded for mouse hit tests, panning and zooming between
                 // paints.
                 _lastStart = start; _lastCount = n;
-                int indCount = Owner.ShowMacd ? 76 : 0;          // MACD 副图高度
+                int macdPaneHeight = Owner.ShowMacd ? 76 : 0;          // MACD 副图高度
                 int plotW = this.ClientSize.Width - ML - MR;
                 int plotTop = MT;
-                int plotH = this.ClientSize.Height - MT - MB - indCount;
+                int plotH = this.ClientSize.Height - MT - MB - macdPaneHeight;
                 if (plotW < 40 || plotH < 40) return;
 
                 float barW = (float)plotW / n;
@@ -2388,9 +2388,9 @@ namespace ChanAlert.App
                         dark, topLim, bottomLim);
 
                 // ——— MACD 副图：DIF/DEA 线 + 红绿柱 ———
-                if (Owner.ShowMacd && r.Macd.Length == bars.Count && indCount > 0)
+                if (Owner.ShowMacd && r.Macd.Length == bars.Count && macdPaneHeight > 0)
                 {
-                    int top = plotTop + plotH + 10, h = indCount - MB;
+                    int top = plotTop + plotH + 10, h = macdPaneHeight - MB;
                     double max = 0;
                     // Histogram and lines share one scale: the largest absolute histogram value in
                     // the window fills half the pane height.

@@ -782,12 +782,12 @@ namespace ChanAlert.App
             lb.ForeColor = Color.FromArgb(120, 120, 125);
             lb.Text = "勾选要取消监控的组合，点下面【移出勾选】。名单存在 em_guru_watch.tsv。";
 
-            Button build = new Button();
-            build.Dock = DockStyle.Bottom;
-            build.Height = 34;
-            build.Text = "移出勾选";
-            build.ForeColor = Color.FromArgb(190, 60, 30);
-            build.Click += delegate
+            Button btnRemoveChecked = new Button();
+            btnRemoveChecked.Dock = DockStyle.Bottom;
+            btnRemoveChecked.Height = 34;
+            btnRemoveChecked.Text = "移出勾选";
+            btnRemoveChecked.ForeColor = Color.FromArgb(190, 60, 30);
+            btnRemoveChecked.Click += delegate
             {
                 List<string> rm = new List<string>();
                 foreach (ListViewItem it in lv.Items)
@@ -822,7 +822,7 @@ namespace ChanAlert.App
 
             f.Controls.Add(lv);
             f.Controls.Add(lb);
-            f.Controls.Add(build);
+            f.Controls.Add(btnRemoveChecked);
             f.Show(this);
         }
 

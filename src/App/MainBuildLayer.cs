@@ -39,14 +39,14 @@ namespace ChanAlert.App
                 return list;
 
             // ----- 技术底：10% 反弹确认底供资金标注匹配；15% 反弹确认底作为抄底标注。
-            var diffBluredConfirmations = new Dictionary<int, int>();
-            var diffHorangeConfirmations = new Dictionary<int, int>();
-            double bluredPending, pending;
+            var confirmations10 = new Dictionary<int, int>();
+            var confirmations15 = new Dictionary<int, int>();
+            double pending10, pending;
             // The 10% troughs are used only as extra candidates for matching fund days. Only the
             // 15% troughs are drawn as bottom marks.
-            var bluered = ConfirmedTroughs(bars, 0.1, diffBluredConfirmations, out bluredPending);
-            var horange = ConfirmedTroughs(bars, 0.15, diffHorangeConfirmations, out pending);
-            AddTechnical(list, bars, horange, diffHorangeConfirmations, ChanAlert.App.MainBuildMarkKind.Bottom, period);
+            var troughs10 = ConfirmedTroughs(bars, 0.1, confirmations10, out pending10);
+            var troughs15 = ConfirmedTroughs(bars, 0.15, confirmations15, out pending);
+            AddTechnical(list, bars, troughs15, confirmations15, ChanAlert.App.MainBuildMarkKind.Bottom, period);
 
             if (IntradayFundFlow.Minutes(period) > 0)
             {
@@ -60,7 +60,7 @@ namespace ChanAlert.App
             }
             else
             {
-                AddFundMarks(list, bars, flows, bluered, horange, period);
+                AddFundMarks(list, bars, flows, troughs10, troughs15, period);
                 // Daily fund directions come after AddFundMarks so that the replacement below sees
                 // the matched marks and removes them.
                 foreach (MainBuildMark daily in DailyFundDirections(bars, flows, intraday, DateTime.Now))
@@ -394,7 +394,7 @@ namespace ChanAlert.App
             return at <= now;
         }
 
-        private static void AddFundMarks(List<MainBuildMark> output, List<Bar> bars, List<DayFlow> flows, List<int> mainLows, List<int> historicMarkers, ChanAlert.Data.Period period)
+        private static void AddFundMarks(List<MainBuildMark> output, List<Bar> bars, List<DayFlow> flows, List<int> troughs10, List<int> troughs15, ChanAlert.Data.Period period)
         {
             if (flows == null || flows.Count == 0) return;
             var sortedFlows = new List<DayFlow>(flows);
@@ -411,10 +411,10 @@ namespace ChanAlert.App
                 if (!minuteIndexByDay.ContainsKey(day)) minuteIndexByDay[day] = minuteIndexByDay.Count;
             }
 
-            var candidates = new List<int>(mainLows);
-            for (int i = 0; i < historicMarkers.Count; i++)
+            var candidates = new List<int>(troughs10);
+            for (int i = 0; i < troughs15.Count; i++)
             {
-                if (!candidates.Contains(historicMarkers[i])) candidates.Add(historicMarkers[i]);
+                if (!candidates.Contains(troughs15[i])) candidates.Add(troughs15[i]);
             }
             candidates.Sort();
 
@@ -604,7 +604,7 @@ namespace ChanAlert.App
                 // the average volume. It runs from 2 bars before the turn to 8 bars after it.
                 int from = Math.Max(5, turn - 2), to = Math.Min(bars.Count - 1, turn + 8);
                 int best = -1;
-                double bestShare = 0, bestClosePos = 0, bestVolRatio = 0, bestMainNet = 0;
+                double bestShare = 0, bestClosePos = 0, bestVolRatio = 0, bestTurnover = 0;
                 for (int i = from; i <= to; i++)
                 {
                     Bar b = bars[i];
@@ -624,7 +624,7 @@ namespace ChanAlert.App
                     bestShare = share;
                     bestClosePos = pos;
                     bestVolRatio = volRatio;
-                    bestMainNet = b.Amount > 0 ? b.Amount : b.Volume * b.Close;
+                    bestTurnover = b.Amount > 0 ? b.Amount : b.Volume * b.Close;
                 }
                 // If two turns pick the same bar, that bar gets only one estimated mark.
                 if (best < 0 || taken.Contains(best)) continue;
@@ -633,7 +633,7 @@ namespace ChanAlert.App
                 {
                     Kind = ChanAlert.App.MainBuildMarkKind.MainFund, BarIndex = best, Time = bars[best].Time,
                     Price = bars[best].Low > 0 ? bars[best].Low : bars[best].Close,
-                    MainNet = bestMainNet * bestClosePos, MainPct = bestClosePos * 100,
+                    MainNet = bestTurnover * bestClosePos, MainPct = bestClosePos * 100,
                     VolumeRatio = bestVolRatio, IsVolumeEstimated = true,
                     IsRealtimeFund = best == bars.Count - 1, ChartPeriod = period, ConfirmedAt = bars[best].Time,
                     IsProvisional = best == bars.Count - 1 && !IsUsBarClosed(bars[best].Time, period, DateTime.Now)
