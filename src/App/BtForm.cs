@@ -271,7 +271,7 @@ namespace ChanAlert.App
             // a small margin inside the look-back window.
             int start = 25;                  // 预留回看窗口
             // Stops early enough that the longest hold (10 days) still has a sell bar: with minLen
-            // 320, t runs up to 308 and t+10 is at most 318. The check at 271 then never skips.
+            // 320, t runs up to 308 and t+10 is at most 318. The t + h check then never skips.
             int endIdx = minLen - (holds[holds.Length - 1] + 1);
             for (int t = start; t < endIdx; t++)
             {
@@ -320,7 +320,7 @@ namespace ChanAlert.App
             {
                 int h = holds[k];
                 List<double> sr = stratRet[h];
-                // A hold with no samples gets no row. This prevents dividing by zero at 294.
+                // A hold with no samples gets no row. This prevents dividing by zero below.
                 if (sr.Count == 0) continue;
                 Line ln = new Line();
                 ln.Hold = h + " 天";
@@ -375,7 +375,7 @@ namespace ChanAlert.App
             List<string> days = new List<string>();
             DateTime today = DateTime.Today;
             // Only weekends are skipped. Holidays stay in the list, and YouziPicks returns nothing
-            // for them, so they fall out at 356 and do not count toward usedDays.
+            // for them, so they fall out later and do not count toward usedDays.
             for (int i = 0; i < 40 && days.Count < 20; i++)
             {
                 DateTime d = today.AddDays(-i);
