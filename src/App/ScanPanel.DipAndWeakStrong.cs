@@ -283,7 +283,7 @@ namespace ChanAlert.App
                 for (int i = 0; i < outs.Count && i < 12; i++)
                 {
                     ChanDipScan.StopOutRow r = outs[i];
-                    sb.Append("  ").Append(DipPure6(r.Code)).Append("  ").Append(r.Name)
+                    sb.Append("  ").Append(PureCodeOf(r.Code)).Append("  ").Append(r.Name)
                       .Append("   记录 ").Append(r.BuyDate)
                       .Append("   买入 ").Append(r.BuyPrice.ToString("0.00"))
                       .Append("   收盘 ").Append(r.OutPrice.ToString("0.00"))
@@ -319,7 +319,7 @@ namespace ChanAlert.App
                 // the same day stays silent.
                 if (_dipPrompted.ContainsKey(w.Code)) return;
                 _dipPrompted[w.Code] = 1;
-                PostDip("★ 可低吸 → " + DipPure6(w.Code) + " " + w.Name
+                PostDip("★ 可低吸 → " + PureCodeOf(w.Code) + " " + w.Name
                     + "   现价 " + price.ToString("0.00") + " ≤ 低吸价 " + dip.ToString("0.00")
                     + "   止损 " + (w.StopPrice > 0 ? w.StopPrice.ToString("0.00") : "-")
                     + "   止盈 " + (w.Target > 0 ? w.Target.ToString("0.00") : "-") + "   （同一天同一只只报一次）");

@@ -46,10 +46,10 @@ namespace ChanAlert.App
             {
                 try
                 {
-                    string en;
+                    string fetchErr;
                     try
                     {
-                        Dictionary<string, FundFlow.Flow> flows = FundFlow.Fetch(codes, out en);
+                        Dictionary<string, FundFlow.Flow> flows = FundFlow.Fetch(codes, out fetchErr);
                         Dictionary<string, FundFlow.Flow> snap = flows;
                         // ListView rows may only be touched on the UI thread, so the results are
                         // applied through BeginInvoke.

@@ -163,7 +163,7 @@ namespace ChanAlert.App
             finally { _lvPick.EndUpdate(); ListSort.LiveTouch(_lvPick); }
         }
 
-        private static string DipPure6(string code)
+        private static string PureCodeOf(string code)
         {
             if (string.IsNullOrEmpty(code)) return "";
             return code.Length > 6 ? code.Substring(code.Length - 6) : code;
@@ -958,7 +958,7 @@ namespace ChanAlert.App
                 ListViewItem li = new ListViewItem(CloudTailMode);
                 li.UseItemStyleForSubItems = false;
                 li.SubItems.Add(string.IsNullOrEmpty(h.Score) ? "-" : h.Score);
-                li.SubItems.Add(DipPure6(h.Code));
+                li.SubItems.Add(PureCodeOf(h.Code));
                 li.SubItems.Add(h.Name);
                 li.SubItems.Add(r != null && r[6].Length > 0 ? r[6] : "-");
                 for (int i = 0; i < 4; i++) li.SubItems.Add("待核对");

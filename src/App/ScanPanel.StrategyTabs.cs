@@ -369,7 +369,7 @@ namespace ChanAlert.App
                 {
                     if (sb.Length > 0) sb.Append("、");
                     double rate = EstLimitUpRate(h.GapPct);
-                    sb.Append(h.Name).Append("（").Append(DipPure6(h.Code)).Append("）高开").Append(h.GapPct.ToString("+0.00;-0.00")).Append("%")
+                    sb.Append(h.Name).Append("（").Append(PureCodeOf(h.Code)).Append("）高开").Append(h.GapPct.ToString("+0.00;-0.00")).Append("%")
                       .Append(rate > 0 ? " 涨停率" + rate.ToString("F0") + "%" : "");
                 }
                 PostWs("★ 自选盯盘 · ⚡弱转强：" + sb.ToString());
@@ -748,7 +748,7 @@ namespace ChanAlert.App
                 foreach (ChanDipScan.WatchItem w in _dipWatch)
                 {
                     if (w == null || string.IsNullOrEmpty(w.Code)) continue;
-                    ListViewItem it = new ListViewItem(DipPure6(w.Code));
+                    ListViewItem it = new ListViewItem(PureCodeOf(w.Code));
                     it.SubItems.Add(w.Name);
                     it.SubItems.Add(w.BuyDate);
                     it.SubItems.Add(w.BuyPrice.ToString("0.00"));

@@ -532,8 +532,8 @@ namespace ChanAlert.App {
       if (at.Length >= 16) {
        // judgedAt is read by fixed positions: characters 11 to 15 are HH:mm and characters 5 to 15
        // are MM-dd HH:mm. The ordinal comparison works because the hours are zero-padded.
-       string hm = at.Substring(11, 5); bool cu = string.CompareOrdinal(hm, "15:00") >= 0;
-       tag2 = " · 判定 " + at.Substring(5, 11) + (cu ? "（已收盘定型）" : "（盘中快照 —— 当日%还不是收盘涨幅，15:05 定型后才变）");
+       string hm = at.Substring(11, 5); bool afterClose = string.CompareOrdinal(hm, "15:00") >= 0;
+       tag2 = " · 判定 " + at.Substring(5, 11) + (afterClose ? "（已收盘定型）" : "（盘中快照 —— 当日%还不是收盘涨幅，15:05 定型后才变）");
       }
       _lblCloudSt.Text = date + " · " + curMode + " · " + (fromCloud ? "云端拉取" : "本地缓存（服务器没应答）") + " · 共 " + shown + " 条" + tag2 + (shown == 0 ? "（这天这个模式没有出票）" : "") + (hidden > 0 ? "（观察池/低分 " + hidden + " 只未入选，选「全部」可看）" : "");
       // In tail mode this text replaces the status line built just above, and names the tail

@@ -50,8 +50,8 @@ namespace ChanAlert.App
                     double ratioVal = 0;
                     if (sealAmt > 0 && q.Amount > 0) { ratioVal = sealAmt / q.Amount; ratio = (ratioVal * 100).ToString("F1") + "%"; }
                     // 外盘 / 内盘（累计手）
-                    string zg = "-";
-                    if (q.OutVol > 0 || q.InVol > 0) zg = FmtHand(q.OutVol) + " / " + FmtHand(q.InVol);
+                    string outInVolText = "-";
+                    if (q.OutVol > 0 || q.InVol > 0) outInVolText = FmtHand(q.OutVol) + " / " + FmtHand(q.InVol);
                     // 大单净额：大单买 − 大单卖
                     long netBig = 0;
                     bool hasBig = false;
@@ -90,7 +90,7 @@ namespace ChanAlert.App
                     it.SubItems.Add(netBigText);
                     it.SubItems.Add(grade);
                     it.SubItems.Add(q.TurnoverRate.ToString("F2"));
-                    it.SubItems.Add(zg);
+                    it.SubItems.Add(outInVolText);
                     it.SubItems.Add(seal);
                     it.SubItems.Add(brCount > 0 ? brCount.ToString() : "-");
                     it.Tag = code;
@@ -475,10 +475,10 @@ namespace ChanAlert.App
                 string code = _bigCodes[(_bigRound + i) % total];
                 var p = FindPick(code);
                 long thr = BigThreshold(p);
-                string tute;
+                string fetchErr;
                 List<Data.Tick> add = null;
                 // A failure for one code is logged and skipped. The rest of the batch still runs.
-                try { add = Data.BigOrderFeed.FetchNewNoTotals(code, thr, out tute); }
+                try { add = Data.BigOrderFeed.FetchNewNoTotals(code, thr, out fetchErr); }
                 catch (Exception ex) { Core.ErrLog.Note("ScanPanel.PollBigOnce", ex); continue; }
                 if (add == null || add.Count == 0) continue;
                 long bigBuy = 0, bigSell = 0; DateTime lastAt = DateTime.MinValue;

@@ -587,7 +587,7 @@ namespace ChanAlert.App
                                        o.DataTime, o.SnapshotCount, o.ElapsedMs,
                                        MarketSnapshot.LastMs, _skipped, o.IsPreviousCloseReference ? "昨收数据" : "数据");
             // Turns on ellipsis so the two-line status does not overflow its 36 px label.
-            headResizeForPerf();
+            EnableStatusEllipsis();
 
             FillSectors(o.Sectors, o.IsPreviousCloseReference);
             FillHoldings(holds);
@@ -596,7 +596,7 @@ namespace ChanAlert.App
         }
 
         /// <summary>状态文本过长时以省略号收尾。</summary>
-        private void headResizeForPerf()
+        private void EnableStatusEllipsis()
         {
             _perf.AutoEllipsis = true;
         }
