@@ -2424,7 +2424,7 @@ namespace ChanAlert.App
                     string[] lines = Scan.ChipDist.Diagnose(chip, cur);
                     DateTime asOf = chip.AsOfTime > DateTime.MinValue ? chip.AsOfTime : bars[qi].Time;
                     string head = "筹码 " + asOf.ToString("MM-dd") + "  获利 " + (chip.ProfitRatio * 100).ToString("F0") + "%  均本 "
-                        + Scan.ChipDist.Fx(chip.AvgCost) + "  90% " + Scan.ChipDist.Fx(chip.Lo90) + "~" + Scan.ChipDist.Fx(chip.Hi90);
+                        + Scan.ChipDist.FormatPrice(chip.AvgCost) + "  90% " + Scan.ChipDist.FormatPrice(chip.Lo90) + "~" + Scan.ChipDist.FormatPrice(chip.Hi90);
                     using (var font = new Font("Microsoft YaHei UI", 8f))
                     using (var bold = new Font("Microsoft YaHei UI", 8f, FontStyle.Bold))
                     {

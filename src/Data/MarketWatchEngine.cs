@@ -206,9 +206,9 @@ namespace ChanAlert.Data
             int amountScore = ClampInt((int)Math.Round(50 + (avgVr-1)*28 + (aboveVwap-.5)*55 + amountChange), 0, 100);
             // With no limit-up and no limit-down stocks the ratio is neutral at 0.5, which gives a
             // sentiment base of 35 + 27.5 = 62.5 before the fried-board penalty.
-            double lifeRatio = o.LimitUpCount+o.LimitDownCount > 0 ? (double)o.LimitUpCount / (o.LimitUpCount+o.LimitDownCount) : .5;
+            double limitUpShare = o.LimitUpCount+o.LimitDownCount > 0 ? (double)o.LimitUpCount / (o.LimitUpCount+o.LimitDownCount) : .5;
             double friedRate = o.LimitUpCount+o.FriedBoardCount > 0 ? (double)o.FriedBoardCount / (o.LimitUpCount+o.FriedBoardCount) : 0;
-            int sentimentScore = ClampInt((int)Math.Round(35 + lifeRatio * 55 - friedRate * 35), 0, 100);
+            int sentimentScore = ClampInt((int)Math.Round(35 + limitUpShare * 55 - friedRate * 35), 0, 100);
 
             List<SectorStrength> sectors;
             // Reuse the sector rows only when this exact dictionary instance was already ranked.
@@ -775,11 +775,10 @@ namespace ChanAlert.Data
                     // A sector counts as pulled back after a drop of 0.85 points from its intraday
                     // high median, 11 score points, 18% up ratio, or 6 rank places from a top-10
                     // spot.
-                    bool coheres = old.HighMedian > 0 && (old.HighMedian-x.MedianPct)>=0.85
+                    bool pullback = old.HighMedian > 0 && (old.HighMedian-x.MedianPct)>=0.85
                         || old.LastScore>0 && (old.LastScore-x.Score)>=11.0
                         || old.LastUpRatio>0 && (old.LastUpRatio-x.UpRatio)>=0.18
                         || old.LastRank<=10 && (x.Rank-old.LastRank)>=6;
-                    bool pullback=coheres;
                     bool strongNow=x.Rank<=10 && x.Score>=62 && x.UpRatio>=.58 && x.AboveVwapRatio>=.54;
                     // Any refresh that is not strong resets the streak. Participation needs two
                     // strong refreshes in a row.

@@ -106,7 +106,7 @@ namespace ChanAlert.Data
             int step = PeriodMinutes(p);
             // M1 output keeps only bars up to 15:00. Aggregated periods go through BucketKey,
             // which also drops anything outside trading hours.
-            List<Bar> outv = step <= 1 ? TrimAfterClose(raw) : Agglutinate(raw, step);
+            List<Bar> outv = step <= 1 ? TrimAfterClose(raw) : AggregateMinutes(raw, step);
             // Defaults to 240 bars, which is one full session of M1 bars. The limit is applied
             // after aggregation.
             int want = limit > 0 ? limit : 240;
@@ -228,7 +228,7 @@ namespace ChanAlert.Data
         }
 
         /// <summary>把 1 分钟串按 step 聚合（开取首、收取末、高低取极值、量额相加）。</summary>
-        private static List<Bar> Agglutinate(List<Bar> mins, int step)
+        private static List<Bar> AggregateMinutes(List<Bar> mins, int step)
         {
             var outList = new List<Bar>();
             Bar cur = null;
@@ -274,7 +274,7 @@ namespace ChanAlert.Data
             if (mx == 13 * 60) return 120;
             if (mx >= 13 * 60 + 1 && mx <= 15 * 60)
                 return 120 + (mx - (13 * 60 + 1)) / step;
-            // Minutes outside 09:30–11:30 and 13:00–15:00 return -1, and Agglutinate skips them.
+            // Minutes outside 09:30–11:30 and 13:00–15:00 return -1, and AggregateMinutes skips them.
             return -1;
         }
 

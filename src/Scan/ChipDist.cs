@@ -133,11 +133,11 @@ namespace ChanAlert.Scan
             int peak = 0;
             for (int k = 1; k < r.Chips.Length; k++) if (r.Chips[k] > r.Chips[peak]) peak = k;
             double peakPrice = r.ChipLo + (peak + 0.5) * r.ChipStep;
-            lines.Add("主峰 " + Fx(peakPrice) + (peakPrice <= price ? "（下方支撑）" : "（上方压力）"));
+            lines.Add("主峰 " + FormatPrice(peakPrice) + (peakPrice <= price ? "（下方支撑）" : "（上方压力）"));
             return lines.ToArray();
         }
 
-        public static string Fx(double v)
+        public static string FormatPrice(double v)
         {
             return v > 0 ? v.ToString("F2") : "-";
         }

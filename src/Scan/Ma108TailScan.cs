@@ -154,10 +154,10 @@ namespace ChanAlert.Scan
             if (log == null) log = delegate { };
             // The cross window is clamped to the range 1 through 120.
             days = Math.Max(1, Math.Min(120, days));
-            string idxZip;
+            string indexName;
             // The trading calendar comes from the index's daily bars; the second-to-last date is
             // the expected previous trading day for every stock.
-            var calendar = ChanSelectScan.Daily("sh000001", false, 30, out idxZip)
+            var calendar = ChanSelectScan.Daily("sh000001", false, 30, out indexName)
                 .Where(b => b.Time.Date <= DateTime.Today).Select(b => b.Time.Date).ToList();
             if (calendar.Count < 16) throw new IOException("交易日历不足");
             var result = new Result { Day = calendar.Last(), CrossWithin = days };

@@ -799,33 +799,33 @@ namespace ChanAlert.Scan
                 // 去掉上一次的竞价标签, 防止重复
                 p.Reasons.RemoveAll(delegate(string s){ return s.StartsWith("竞价"); });
 
-                double tf = 0.0;
-                string tag5;
+                double auctionDelta = 0.0;
+                string auctionTag;
 
-                if      (p.AuctionPct >=  9.5) { tf = -6;   tag5 = "竞价一字(+"  + p.AuctionPct.ToString("F1") + "%)"; }
-                else if (p.AuctionPct >=  6.0) { tf = -2;   tag5 = "竞价高开"   + p.AuctionPct.ToString("F1") + "%(偏高)"; }
-                else if (p.AuctionPct >=  2.0) { tf = +18;  tag5 = "竞价高开"   + p.AuctionPct.ToString("F1") + "%(最佳)"; }
-                else if (p.AuctionPct >=  0.5) { tf = +10;  tag5 = "竞价小高开"+ p.AuctionPct.ToString("F1") + "%"; }
-                else if (p.AuctionPct >= -1.0) { tf = +2;   tag5 = "竞价平开"   + p.AuctionPct.ToString("F1") + "%"; }
-                else if (p.AuctionPct >= -3.0) { tf = -6;   tag5 = "竞价低开"   + p.AuctionPct.ToString("F1") + "%(分歧)"; }
-                else if (p.AuctionPct >= -6.0) { tf = -16;  tag5 = "竞价低开"   + p.AuctionPct.ToString("F1") + "%(弱)"; }
-                else                           { tf = -26;  tag5 = "竞价大幅低开"+ p.AuctionPct.ToString("F1") + "%(资金出逃)"; }
+                if      (p.AuctionPct >=  9.5) { auctionDelta = -6;   auctionTag = "竞价一字(+"  + p.AuctionPct.ToString("F1") + "%)"; }
+                else if (p.AuctionPct >=  6.0) { auctionDelta = -2;   auctionTag = "竞价高开"   + p.AuctionPct.ToString("F1") + "%(偏高)"; }
+                else if (p.AuctionPct >=  2.0) { auctionDelta = +18;  auctionTag = "竞价高开"   + p.AuctionPct.ToString("F1") + "%(最佳)"; }
+                else if (p.AuctionPct >=  0.5) { auctionDelta = +10;  auctionTag = "竞价小高开"+ p.AuctionPct.ToString("F1") + "%"; }
+                else if (p.AuctionPct >= -1.0) { auctionDelta = +2;   auctionTag = "竞价平开"   + p.AuctionPct.ToString("F1") + "%"; }
+                else if (p.AuctionPct >= -3.0) { auctionDelta = -6;   auctionTag = "竞价低开"   + p.AuctionPct.ToString("F1") + "%(分歧)"; }
+                else if (p.AuctionPct >= -6.0) { auctionDelta = -16;  auctionTag = "竞价低开"   + p.AuctionPct.ToString("F1") + "%(弱)"; }
+                else                           { auctionDelta = -26;  auctionTag = "竞价大幅低开"+ p.AuctionPct.ToString("F1") + "%(资金出逃)"; }
 
                 // ---- 早封板 + 高开 共振 ----
                 if (p.SealTimeText.Length > 0 && string.Compare(p.SealTimeText, "10:00:00") < 0 && p.AuctionPct >= 2.0)
-                { tf += 6; tag5 += " · 早封+高开共振"; }
+                { auctionDelta += 6; auctionTag += " · 早封+高开共振"; }
 
                 // ---- 低开但昨日未开板: 可能错杀 ----
                 if (p.AuctionPct < -1.0 && p.ReasonText.IndexOf("未开板") >= 0)
-                { tf += 6; tag5 += " · 昨硬板错杀?"; }
+                { auctionDelta += 6; auctionTag += " · 昨硬板错杀?"; }
 
-                p.AuctionDelta = tf;
+                p.AuctionDelta = auctionDelta;
                 // 总分 = 原分数 + 竞价调分
-                p.Score = p.BaseScore + tf;
+                p.Score = p.BaseScore + auctionDelta;
                 // The adjusted score is clamped to 0–100 before sorting.
                 if (p.Score < 0)   p.Score = 0;
                 if (p.Score > 100) p.Score = 100;
-                p.Reasons.Insert(0, tag5);
+                p.Reasons.Insert(0, auctionTag);
                 touched++;
             }
 
@@ -1357,17 +1357,17 @@ namespace ChanAlert.Scan
             if (prev.Close <= 0) return;
             // The close from two bars back is the base for yesterday's percentages, so last must
             // be at least 2.
-            double limit = last >= 2 && bars[last - 2].Close > 0 ? bars[last - 2].Close : 0;
-            if (limit <= 0) return;
+            double baseClose = last >= 2 && bars[last - 2].Close > 0 ? bars[last - 2].Close : 0;
+            if (baseClose <= 0) return;
 
             // 昨日最高 / 收盘涨幅（相对前日收盘）
-            double yHighPct  = (prev.High  - limit) / limit * 100;
-            double yClosePct = (prev.Close - limit) / limit * 100;
+            double yHighPct  = (prev.High  - baseClose) / baseClose * 100;
+            double yClosePct = (prev.Close - baseClose) / baseClose * 100;
             double lmt = ZtGene.LimitPct(p.Code);
             // Example: with a limit of 10%, this line is 9.8. A broken board then needs a high of
             // at least 9.5% and a close below 9.3%.
-            double stoFront = lmt - 0.2;   // 涨停线
-            bool zb = yHighPct >= stoFront - 0.3 && yClosePct < stoFront - 0.5;   // 炸板
+            double limitUpLine = lmt - 0.2;   // 涨停线
+            bool zb = yHighPct >= limitUpLine - 0.3 && yClosePct < limitUpLine - 0.5;   // 炸板
             bool xl = yHighPct >= 5.0 && yClosePct <= 1.0;                // 长上影
             bool db = yClosePct <= -4.0;                                  // 大阴
             bool weak = zb || xl || db;
@@ -1379,10 +1379,10 @@ namespace ChanAlert.Scan
             p.OpenGap = gap;
 
             bool up    = gap >= minGap;
-            bool crush = gap >= stoFront - 0.3;   // 开盘接近涨停
+            bool openNearLimit = gap >= limitUpLine - 0.3;   // 开盘接近涨停
             // An open near the limit never counts as a gap up, so it cannot make a weak-to-strong
             // signal.
-            if (crush) up = false;   // 开盘接近涨停不算高开
+            if (openNearLimit) up = false;   // 开盘接近涨停不算高开
             p.IsOpenUp = up;
             p.IsWeakStrong    = weak && up;
             // The 大阴 variant needs yesterday's close to be at least 4% down.

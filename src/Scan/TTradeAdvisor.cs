@@ -50,7 +50,7 @@ public static class TTradeAdvisor{
    if(move>=minMove&&belowLow&&reboundConfirmed){
     double pct=move/observation.Price*100;
     a.State="回补确认（分时）";
-    a.Note="低吸条件已满足：参考回补价 "+Zone(low)+" 附近，当前 "+r.Price.ToString("F3")+"；分时止跌反弹 +"+pct.ToString("F2")+"%，可分批买回T仓；稳健者等15分钟确认";
+    a.Note="低吸条件已满足：参考回补价 "+FormatPrice(low)+" 附近，当前 "+r.Price.ToString("F3")+"；分时止跌反弹 +"+pct.ToString("F2")+"%，可分批买回T仓；稳健者等15分钟确认";
     return a;
    }
   }
@@ -66,6 +66,6 @@ public static class TTradeAdvisor{
   // Codes with these prefixes, or prices under 1, use a 0.001 tick and all others use 0.01.
   string c=(code??"").ToLowerInvariant();return c.StartsWith("sh5",StringComparison.Ordinal)||c.StartsWith("sz15",StringComparison.Ordinal)||c.StartsWith("sz16",StringComparison.Ordinal)||price<1?.001:.01;
  }
- public static string Zone(double v){return v>0?v.ToString("F3"):"—";}
+ public static string FormatPrice(double v){return v>0?v.ToString("F3"):"—";}
 }
 }
