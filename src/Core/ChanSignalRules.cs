@@ -18,7 +18,7 @@ namespace ChanAlert.Core
         /// </summary>
         internal static void Calculate(ChanResult r, ChanConfig cfg)
         {
-            // [ww] 级联入口：笔级信号由线段作上一级转折得出；线段级信号由原始
+            // 级联入口：笔级信号由线段作上一级转折得出；线段级信号由原始
             // 线段与线段中枢得出
             // [EN] Cascade entry: bi-level signals use segments as parent
             // turns; segment-level signals come from primary segments and
@@ -30,7 +30,7 @@ namespace ChanAlert.Core
             // stamping.
             r.LeiBiSignals = r.LeiDuanSignals = null;
 
-            // [ww] 线段级信号：直接判定原始线段与线段中枢，不再用"上一级对笔"
+            // 线段级信号：直接判定原始线段与线段中枢，不再用"上一级对笔"
             // 近似父级线段，因此可以真实统计线段级一买/一卖
             // [EN] Segment-level signals: judge primary segments and segment
             // pivots directly and stop approximating parent segments with
@@ -153,7 +153,7 @@ namespace ChanAlert.Core
                 if(at<1)continue;
                 var z=centers[at];
                 var prev=centers[at-1];
-                // [ww][CFG]：严格模式下只判定到中枢离开笔为止
+                // [CFG]：严格模式下只判定到中枢离开笔为止
                 // [EN]: in strict mode, Bis after the pivot's leave Bi are not
                 // judged against this pivot
                 if(cfg.StrictBiExtremes && z.LeaveBi>=0 && i>z.LeaveBi)continue;
@@ -193,7 +193,7 @@ namespace ChanAlert.Core
             foreach(int i in afterTrendB1)
                 Second(output,r,segment,nodes,hi,lo,i,"一类点后的首次回抽");
 
-            // [ww]：上一级完成转折后，本级在转折点之后的首次回抽按二买/二卖判定
+            // 上一级完成转折后，本级在转折点之后的首次回抽按二买/二卖判定
             // [EN]: after a completed parent turn, the first local pullback
             // past the turning point is judged as Buy2/Sell2
             foreach(var parent in parents)
@@ -213,18 +213,18 @@ namespace ChanAlert.Core
                     "上一级转折后的首次回抽（本级可无一类点）");
             }
 
-            // [kf]：三买三卖（中枢离开与随后首次回抽都已完成）
+            // 三买三卖（中枢离开与随后首次回抽都已完成）
             // [EN]: 3rd buy/sell (both center leave and first pullback are done)
             foreach(var z in centers)
             {
                 int leave=Leave(nodes,z);
-                // [kf]：至少需要 离开笔 + 首次回抽 两根笔
+                // 至少需要 离开笔 + 首次回抽 两根笔
                 // [EN]: needs the leave bi and the pullback bi after it
                 if(leave<z.StartBi+2 || leave+1>=nodes.Count)continue;
                 var leftLeave=nodes[leave];
                 var pullback=nodes[leave+1];
                 int pullbackAt=leave+1;
-                // [ww]：实时尚未定点的高低点不得被实现为三买/三卖
+                // 实时尚未定点的高低点不得被实现为三买/三卖
                 // [EN]: A realtime extreme that has not ended must not create
                 // a completed third-buy/third-sell event
                 if(!AtExtreme(pullback,hi[pullbackAt],lo[pullbackAt]))continue;
@@ -236,7 +236,7 @@ namespace ChanAlert.Core
                         +$" ≥ 上沿{z.ZG:F3}",z.Index);
                     s.ReferencePrice=z.ZG;s.ReferenceTime=z.StartTime;
                 }
-                // [ww]：三卖必须由中枢下方离开，并以反向首次回抽作确认
+                // 三卖必须由中枢下方离开，并以反向首次回抽作确认
                 // [EN]: a third sell must leave below the pivot and be confirmed
                 // by a reverse bi that fails to re-enter it
                 if(leftLeave.Dir<0 && leftLeave.EndPrice<z.ZD
@@ -254,7 +254,7 @@ namespace ChanAlert.Core
             if(!segment&&cfg.StrictBiExtremes&&cfg.ChartPostSell3Buy1)
                 PostSell3First(r,cfg,nodes,hi,lo,output);
 
-            // [kf]：背驰点若与同时间的一买/一卖重合则删除
+            // 背驰点若与同时间的一买/一卖重合则删除
             // [EN]: drop a divergence signal when a Buy1/Sell1 exists at the same time
             output.RemoveAll(s =>
                 (s.Kind==SignalKind.BottomDiv || s.Kind==SignalKind.TopDiv)
@@ -277,7 +277,7 @@ namespace ChanAlert.Core
             ratio=-1;
             if(enter.MacdArea <= 1e-9 || leave.MacdArea <= 1e-9)return false;
             ratio=leave.MacdArea/enter.MacdArea;
-            // [ww][EN]: Strict area comparison: the leave leg's MACD area must
+            // [EN]: Strict area comparison: the leave leg's MACD area must
             // be smaller than the enter leg's
             return ratio>0 && ratio<1;
         }
@@ -285,7 +285,7 @@ namespace ChanAlert.Core
         static void PostSell3First(ChanResult r,ChanConfig cfg,List<Bi> nodes,
             double[] hi,double[] lo,List<Signal> output)
         {
-            // [ww]：扩展规则只在严格笔终结图且开关开启时运行。只有反向严格笔
+            // 扩展规则只在严格笔终结图且开关开启时运行。只有反向严格笔
             // 实际走出后，该事件才成为反转后第一买
             // [EN]: This extension runs only in strict final-Bi charts with its
             // switch enabled. The derived Buy is added only after the opposite
@@ -319,7 +319,7 @@ namespace ChanAlert.Core
                     +"不等同于两个同向中枢的趋势一买；确认时间见首次识别时间。",-1);
                 buy.ReferenceTime=sell.Time;
                 buy.ReferencePrice=sell.Price;
-                // [ww]：反转一买之后的首次回抽按二买判定
+                // 反转一买之后的首次回抽按二买判定
                 // [EN]: The first pullback after the reversal Buy1 is judged
                 // as Buy2
                 Second(output,r,false,nodes,hi,lo,low,
@@ -335,7 +335,7 @@ namespace ChanAlert.Core
         {
             var fixedNodes=segment ? r.Duans : r.Bis;
             if(!r.StrictChartModel)return fixedNodes;
-            // [ww]：实时主图中的临时笔应以当前最高/最低源 K 进入离开、二买和
+            // 实时主图中的临时笔应以当前最高/最低源 K 进入离开、二买和
             // 三买判定；其实时计数可以仍是较小值，但结束源端必须是最高/最低
             // 点，而不能停在更早的几何终止位置
             // [EN]: A displayed realtime Bi should be judged with its current
@@ -355,7 +355,7 @@ namespace ChanAlert.Core
                     b.EndPrice=b.ShowEndPrice;
                     b.EndTime=b.ShowEndTime;
                     b.SrcEnd=b.LiveSrcIndex;
-                    // [ww]：临时结束源端会变化，进出波段力度必须随同结束条一起
+                    // 临时结束源端会变化，进出波段力度必须随同结束条一起
                     // 使用，不能沿用只覆盖到较早原始拐点的静态面积
                     // [EN]: The temporary terminal source changes, so the
                     // leg's MACD area must follow the same terminal bar rather
@@ -431,7 +431,7 @@ namespace ChanAlert.Core
             int fallback=z.EndBi+1;
             if(z.EndBi<0||z.EndBi+1>=nodes.Count)return fallback;
             var e=nodes[z.EndBi];var n=nodes[z.EndBi+1];
-            // [ww]：当前笔末端越过中枢边界，下一笔尚未反向重回中枢区间
+            // 当前笔末端越过中枢边界，下一笔尚未反向重回中枢区间
             // [EN]: The ending Bi crossed the boundary and the next Bi has not
             // reversed back across the pivot range
             bool crossed=e.Dir>0 ? e.EndPrice>z.ZG : e.EndPrice<z.ZD;

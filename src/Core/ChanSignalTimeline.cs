@@ -6,15 +6,15 @@ namespace ChanAlert.Core
 {
     public static class ChanSignalTimeline
     {
-        // [ww][EN]: Bounded cross-instance cache, so a backtest/trading engine
+        // [EN]: Bounded cross-instance cache, so a backtest/trading engine
         //   that calls Compute() per tick cannot leak one full-chart cache per
         //   instance
         static readonly object Gate=new object();
         static readonly Dictionary<string,Entry> Cache=new Dictionary<string,Entry>();
         sealed class Entry
         {
-            public long Used;                          // [ww] LRU 时间戳
-            public readonly object Sync=new object(); // [ww] 每只股票独立序列化
+            public long Used;                          // LRU 时间戳
+            public readonly object Sync=new object(); // 每只股票独立序列化
             public List<Bar> Bars = new List<Bar>();
             public Dictionary<string,Stamp> Events = new Dictionary<string,Stamp>();
         }
@@ -82,7 +82,7 @@ namespace ChanAlert.Core
                 }
                 entry.Used=++serial;
             }
-            // [ww][EN]: Serialize both the prefix-repair (mutating) and the
+            // [EN]: Serialize both the prefix-repair (mutating) and the
             //   historical-series CALCULATION per code. Concurrent Attach() on
             //   one code's entry would otherwise be a read/write race on
             //   Bars/Events
@@ -108,7 +108,7 @@ namespace ChanAlert.Core
                 foreach(var s in All(generation))
                 {
                     if(s.RequiresStructureConfirmation)continue;
-                    // [ww]：首见即冻结，避免被后续局部重算替换
+                    // 首见即冻结，避免被后续局部重算替换
                     // [EN]: Freeze at first observation so later recalculation
                     // cannot replace it with a shifted version
                     string id=Identity(s);

@@ -7,11 +7,11 @@ namespace ChanAlert.Core
     public static class ErrLog
     {
         static readonly object _lk=new object();
-        static string _path;        // [ww][EN]: Resolved log path, computed once and cached. 解析后的日志路径, 只计算一次并缓存。
+        static string _path;        // [EN]: Resolved log path, computed once and cached. 解析后的日志路径, 只计算一次并缓存。
 
         public static void Note(string where, System.Exception e)
         {
-            // [ww][EN]: A null exception is still logged with a placeholder text.
+            // [EN]: A null exception is still logged with a placeholder text.
             if(e == null)
             {
                 // A null exception is still logged, with a placeholder note.
@@ -29,7 +29,7 @@ namespace ChanAlert.Core
                 {
                     string line=DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  "
                                 + text + "\r\n";
-                    // [ww][EN]: Caching the resolved path turns every log write
+                    // [EN]: Caching the resolved path turns every log write
                     // from a folder lookup into a string comparison.
                     if(_path != null && Append(_path, line))return;
                     // The cached path failed, so the path is resolved again. If both paths fail,

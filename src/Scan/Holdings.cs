@@ -270,7 +270,7 @@ namespace ChanAlert.Scan
             return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0;
         }
 
-        // ===== 止损线/仓位建议（机器算好，人用不着心算) ；A-7 入口侧 =====
+        // ===== 止损线/仓位建议（机器算好，人用不着心算) =====
         // 止损线 = 成本价 × (1 - 默认止损幅度%)，给四舍五入到 3 位
         public static double SuggestStop(double cost, double pct)
         {
