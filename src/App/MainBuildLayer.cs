@@ -546,11 +546,10 @@ namespace ChanAlert.App
                 if (i >= Math.Max(0, at - lowWindow + 1) && bars[i].Low > 0 && bars[i].Low < lo)
                     lo = bars[i].Low;
             }
-            double price = currentPrice;
             // Price must be within band above the short-window low and at least distance below the
             // long-window high. For example, with a low of 10 and a high of 15 on a daily chart,
             // the limits are 11.2 and 13.8, so 11.0 passes.
-            return lo < double.MaxValue && hi > 0 && price <= lo * (1 + band) && price <= hi * (1 - distance);
+            return lo < double.MaxValue && hi > 0 && currentPrice <= lo * (1 + band) && currentPrice <= hi * (1 - distance);
         }
 
         private static bool HasPriceSupport(Bar bar)

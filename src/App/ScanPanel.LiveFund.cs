@@ -49,8 +49,7 @@ namespace ChanAlert.App
                     string fetchErr;
                     try
                     {
-                        Dictionary<string, FundFlow.Flow> flows = FundFlow.Fetch(codes, out fetchErr);
-                        Dictionary<string, FundFlow.Flow> snap = flows;
+                        Dictionary<string, FundFlow.Flow> snap = FundFlow.Fetch(codes, out fetchErr);
                         // ListView rows may only be touched on the UI thread, so the results are
                         // applied through BeginInvoke.
                         BeginInvoke(new Action(delegate()

@@ -175,8 +175,8 @@ namespace ChanAlert.App {
                     for (int cc = _holdStart; cc <= holdEnd; cc++) {
                         // A stop exit records the configured percentage, not the actual fill. A
                         // gap down through the stop is still counted as -StopLossPct.
-                        if (bars[cc].Low > 0 && bars[cc].Low <= stopLoss) { rulePct = -(double)Selector.StopLossPct; ruleTag = "止损 " + bars[cc].Time.ToString("MM-dd"); hit = true; break; }
-                        if (bars[cc].High >= target1) { rulePct = (double)Selector.Target1Pct; ruleTag = "目标1 " + bars[cc].Time.ToString("MM-dd"); hit = true; break; }
+                        if (bars[cc].Low > 0 && bars[cc].Low <= stopLoss) { rulePct = -Selector.StopLossPct; ruleTag = "止损 " + bars[cc].Time.ToString("MM-dd"); hit = true; break; }
+                        if (bars[cc].High >= target1) { rulePct = Selector.Target1Pct; ruleTag = "目标1 " + bars[cc].Time.ToString("MM-dd"); hit = true; break; }
                     }
                     if (!hit) { rulePct = (bars[holdEnd].Close - baseClose) / baseClose * 100.0; ruleTag = "未触到·" + bars[holdEnd].Time.ToString("MM-dd") + "收盘出"; }
                 }

@@ -113,8 +113,7 @@ namespace ChanAlert.App {
    if (!DateTime.TryParse(date, out d)) return false;
    // A day counts as settled only once it is over: either an earlier date, or today at or after
    // 15:05. Before that, a passing close rejudge can still change.
-   bool before = d.Date < now.Date || (d.Date == now.Date && now.TimeOfDay >= new TimeSpan(15, 5, 0));
-   return before;
+   return d.Date < now.Date || (d.Date == now.Date && now.TimeOfDay >= new TimeSpan(15, 5, 0));
   }
   internal static string EffectiveHistoryVerdict(string verdict, string date, bool rejudgeDone, bool rejudgePass, DateTime now) {
    if (IsPendingVerdict(verdict) && CompletedPendingPass(date, rejudgeDone, rejudgePass, now)) return "✔ 高分（收盘重判）";

@@ -569,8 +569,7 @@ namespace ChanAlert.Data
 				return bars;
 			}
 			// The symbol goes into the URL unescaped and uppercased; gb_brk.b becomes BRK.B.
-			string sym = marketCode.Substring(3).ToUpperInvariant();
-			string symUrl = sym;
+			string symUrl = marketCode.Substring(3).ToUpperInvariant();
 
 			// ② 周线 = 拿日线再重采样
 			if (p == Period.Week)

@@ -63,7 +63,7 @@ namespace ChanAlert.Data
             if (string.IsNullOrEmpty(text)) return new Js();
             // Any exception yields an empty node, so malformed input looks the same as JSON null.
             // Text after the first complete value is ignored.
-            try { var p = new Parser(text); var v = p.Value(); return v; }
+            try { var p = new Parser(text); return p.Value(); }
             catch { return new Js(); }
         }
 

@@ -352,7 +352,7 @@ namespace ChanAlert.Data
             DateTime d = t.Date;
             // Steps back to the Monday of the week. Sunday, whose DayOfWeek value is 0, gives
             // (0+6)%7 = 6 days back.
-            DateTime mon = d.AddDays(-(int)(((int)d.DayOfWeek + 6) % 7));
+            DateTime mon = d.AddDays(-(((int)d.DayOfWeek + 6) % 7));
             // The key is the Monday's year*100 + DayOfYear/7. It only needs to differ between
             // neighbouring weeks. For example, Monday 2026-01-05 is day 5, which gives 202600.
             return mon.Year * 100 + mon.DayOfYear / 7;

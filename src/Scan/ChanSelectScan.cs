@@ -166,10 +166,9 @@ namespace ChanAlert.Scan
             if (rows.Sum(x => x.Volume) <= 0) {
                 return null;
             }
-            Bar daily = new Bar(day, rows[0].Open * factor, rows.Max(x => x.High) * factor,
+            return new Bar(day, rows[0].Open * factor, rows.Max(x => x.High) * factor,
                 rows.Min(x => x.Low) * factor, rows[rows.Count - 1].Close * factor,
                 rows.Sum(x => x.Volume) / volumeDivisor, rows.Sum(x => x.Amount));
-            return daily;
         }
 
         /// <summary>
@@ -374,8 +373,7 @@ namespace ChanAlert.Scan
             if (baseBars.Count > 800) {
                 baseBars.RemoveAt(0);
             }
-            List<Bar> series = baseBars;
-            current = ChanSelectionAnalysis.Compute(series,
+            current = ChanSelectionAnalysis.Compute(baseBars,
                 code, asOf ?? DateTime.Now, true);
             ChanResult calc = current;
             List<Signal> newSignals = current.Signals.Where(s => Buy(s) && calc.IsFresh(s, 10))
