@@ -179,11 +179,9 @@ namespace ChanAlert.Core
                 used[i][6] = true;
             }
             int[] ap = AlignPos[ver - 1];
-            // Only centres inside a finder corner are skipped; those on the timing lines are placed.
             foreach (int r in ap)
                 foreach (int c in ap)
-                    if (!(r < 9 && (c < 9 || c > size - 9) || r > size - 9 && c < 9))
-                        PlaceAlign(matrix, used, r, c, size);
+                    if (!InFinderCorner(r, c, size)) PlaceAlign(matrix, used, r, c, size);
             // This module is always dark and is set again after each format write.
             matrix[size - 8][8] = true; // dark module
             used[size - 8][8] = true;
@@ -308,6 +306,12 @@ namespace ChanAlert.Core
                     m[rr][cc] = dark;
                     used[rr][cc] = true;
                 }
+        }
+
+        // Only alignment centres inside a finder corner are skipped; those on the timing lines are placed.
+        private static bool InFinderCorner(int r, int c, int size)
+        {
+            return r < 9 && (c < 9 || c > size - 9) || r > size - 9 && c < 9;
         }
 
         private static void PlaceAlign(bool[][] m, bool[][] used,
@@ -531,8 +535,7 @@ namespace ChanAlert.Core
             int[] ap = AlignPos[version - 1];
             foreach (int ar in ap)
                 foreach (int ac in ap)
-                    if (!(ar < 9 && (ac < 9 || ac > size - 9) || ar > size - 9 && ac < 9))
-                        PlaceAlign(m, used, ar, ac, size);
+                    if (!InFinderCorner(ar, ac, size)) PlaceAlign(m, used, ar, ac, size);
             used[size - 8][8] = true;
             ReserveFormat(used, size);
             if (version >= 7) ReserveVersion(used, size);
