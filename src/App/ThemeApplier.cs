@@ -1,6 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using ChanAlert.Core;
 
@@ -8,8 +8,10 @@ namespace ChanAlert.App
 {
     public static class ThemeApplier
     {
-        private static readonly Dictionary<object, Color> _memoBack = new Dictionary<object, Color>();
-        private static readonly Dictionary<object, Color> _memoFore = new Dictionary<object, Color>();
+        // Weak keys: a control, item or sub-item that is gone (a closed form, a refreshed row) is
+        // not kept alive by its memo.
+        private static ConditionalWeakTable<object, object> _memoBack = new ConditionalWeakTable<object, object>();
+        private static ConditionalWeakTable<object, object> _memoFore = new ConditionalWeakTable<object, object>();
 
         /// <summary>
         /// Records a key's colours only while dark, and only the first time, so the stored values
@@ -19,8 +21,8 @@ namespace ChanAlert.App
         {
             if (key == null) return;
             if (!Theme.Dark) return;
-            if (!_memoBack.ContainsKey(key)) _memoBack[key] = back;
-            if (!_memoFore.ContainsKey(key)) _memoFore[key] = fore;
+            if (!_memoBack.TryGetValue(key, out _)) _memoBack.Add(key, back);
+            if (!_memoFore.TryGetValue(key, out _)) _memoFore.Add(key, fore);
         }
         /// <summary>
         /// Works only in light mode. A missing half is passed as Color.Empty, which has alpha 0, so
@@ -35,7 +37,7 @@ namespace ChanAlert.App
             if (!has1 && !has2) return false;
             try
             {
-                setter(has1 ? b : Color.Empty, has2 ? f : Color.Empty);
+                setter(has1 ? (Color)b : Color.Empty, has2 ? (Color)f : Color.Empty);
             }
             catch { }
             return true;
@@ -47,7 +49,7 @@ namespace ChanAlert.App
         public static void EndApply()
         {
             if (Theme.Dark) return;
-            _memoBack.Clear(); _memoFore.Clear();
+            _memoBack = new ConditionalWeakTable<object, object>(); _memoFore = new ConditionalWeakTable<object, object>();
         }
 
         private static bool IsLightSurface(Color c)

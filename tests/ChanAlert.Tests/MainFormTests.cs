@@ -275,11 +275,22 @@ namespace ChanAlert.Tests
                     var dark = Menu(f, "深色模式");
                     dark.PerformClick();
                     Assert.True(cfg.DarkTheme && Theme.Dark);
+                    var closed = ClosedInDark(); // 深色模式下开过又关掉的窗口
+                    GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
+                    Assert.False(closed.IsAlive);
                     dark.PerformClick();
                     Assert.False(cfg.DarkTheme || Theme.Dark);
                 }
                 finally { foreach (var m in open) m.Dispose(); f.Close(); }
             }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static WeakReference ClosedInDark()
+        {
+            var w = new WatchBackupForm(0);
+            w.Dispose();
+            return new WeakReference(w);
         }
 
         [Fact]
