@@ -207,6 +207,7 @@ namespace ChanAlert.Data
                 f.Code = p.Code;
                 f.MainNet = p.MainNetIn;
                 f.MainPct = p.MainNetPct;
+                f.DataDate = DateTime.Today; // 没有日期的行落盘时会被跳过
                 flows[p.Code] = f;
             }
             SaveFlowCache(flows);

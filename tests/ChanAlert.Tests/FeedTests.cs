@@ -34,6 +34,15 @@ namespace ChanAlert.Tests
             Assert.Equal(s.Latest.MainNet, iv.Sum(i => i.MainNet), 0);
         }
 
+        [Fact]
+        public void PicksFundFiguresAreRememberedOnDiskForLaterPicks()
+        {
+            FundFlow.RememberFlows(new List<Pick> { new Pick { Code = "sh688999", HasFund = true, MainNetIn = 3.2e7, MainNetPct = 4.5 } });
+            var later = new List<Pick> { new Pick { Code = "sh688999" } };
+            Assert.Equal(1, FundFlow.ApplyFlowCacheTo(later));
+            Assert.Equal(3.2e7, later[0].MainNetIn);
+        }
+
         static IntradayFundFlow.Point P(string hm, double net)
         {
             return new IntradayFundFlow.Point { At = new DateTime(2026, 12, 14).Add(TimeSpan.Parse(hm)), MainNet = net };
