@@ -592,7 +592,7 @@ namespace ChanAlert.App
                                     List<Bar> lb;
                                     if (st.LayerBars.TryGetValue(p, out lb)) layer = new List<Bar>(lb);
                                 }
-                                var build = MainBuildSignals.FundBuild(flow, p, DateTime.Now, q.Price, layer);
+                                var build = MainBuildSignals.FundBuild(flow, p, DateTime.Now, q.Price, layer, q.Amount);
                                 if (build != null && Cfg.IsSignalShown(SignalKind.MainBuild))
                                     RecordMainBuild(st, p, build);
                             }

@@ -150,7 +150,7 @@ namespace ChanAlert.App
             };
         }
 
-        public static Signal FundBuild(Snapshot snapshot, Period period, DateTime now, double price, List<Bar> bars)
+        public static Signal FundBuild(Snapshot snapshot, Period period, DateTime now, double price, List<Bar> bars, double todayAmount)
         {
             if (snapshot == null || snapshot.Latest == null || bars == null || bars.Count < 8)
             {
@@ -165,13 +165,15 @@ namespace ChanAlert.App
             }
             double todayTurnover = 0;
             int idx = bars.Count - 1;
-            // Sums turnover of today's bars from the end backwards; for Day and Week only the last
-            // bar is counted, since that one bar already covers the whole day.
+            // Sums turnover of today's bars from the end backwards; for Day only the last bar is
+            // counted, since that one bar already covers the whole day. A weekly bar covers the
+            // whole week, so for Week the quote's turnover for today (todayAmount) is taken once.
             while (idx >= 0 && bars[idx].Time.Date == now.Date)
             {
-                if (bars[idx].Amount > 0)
+                double amount = period == Period.Week ? todayAmount : bars[idx].Amount;
+                if (amount > 0)
                 {
-                    todayTurnover += bars[idx].Amount;
+                    todayTurnover += amount;
                 }
                 if (period == Period.Day || period == Period.Week)
                 {

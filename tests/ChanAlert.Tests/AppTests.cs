@@ -186,6 +186,21 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
+        public void WeeklyFundBuildWeighsTheNetAgainstTodaysTurnover()
+        {
+            var now = new DateTime(2026, 12, 16, 10, 30, 0);
+            var weeks = Enumerable.Range(0, 10).Select(i => i < 5
+                ? new Bar(now.Date.AddDays(-7 * (9 - i)), 14, 15, 13, 14, 1e6, 1.4e9)
+                : new Bar(now.Date.AddDays(-7 * (9 - i)), 10.5, 11, 10, 10.5, 1e6, 3e8)).ToList();
+            var flow = new IntradayFundFlow.Snapshot { FetchedAt = now };
+            foreach (var net in new[] { 1e6, 2e6, 2.5e6, 3e6 })
+                flow.Points.Add(new IntradayFundFlow.Point { At = now.AddMinutes(flow.Points.Count - 4), MainNet = net, SuperNet = 2e6, BigNet = net - 2e6 });
+            // 周线一根含整周成交额：主力净额 300 万占今天已成交 1 亿的 3%
+            var s = MainBuildSignals.FundBuild(flow, Period.Week, now, 10.5, weeks, 1e8);
+            Assert.Contains("占当日已成交约 3.0%", s.Detail);
+        }
+
+        [Fact]
         public void WebhookPushReachesTheSink()
         {
             string hook = "/webhook/tc-" + Guid.NewGuid().ToString("N");
