@@ -208,6 +208,7 @@ namespace ChanAlert.Tests
                 f.Show();
                 ListView lv = Ui2.All(f).OfType<ListView>().Single();
                 TextBox log = Ui2.All(f).OfType<TextBox>().Single();
+                Assert.True(Ui2.All(f).OfType<Label>().Single(l => l.Dock == DockStyle.Top).Bottom <= lv.Top); // 提示不盖住表头
                 Func<string, ListViewItem> row = n => lv.Items.Cast<ListViewItem>().First(i => i.Text == n);
                 Assert.Equal(MarketData.SourceNames().Count + 2, lv.Items.Count);
 
