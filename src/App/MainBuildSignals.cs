@@ -261,7 +261,8 @@ namespace ChanAlert.App
         /// <summary>盘中信号按"品种+周期+所属周期"去重；返回该资金数据所属周期的确定时点。</summary>
         public static DateTime FundIdentity(string periodName, DateTime dataTime)
         {
-            if (periodName == Periods.Name(Period.Day))
+            // A weekly fund signal weighs today's figures, so like the daily one it alerts once a day.
+            if (periodName == Periods.Name(Period.Day) || periodName == Periods.Name(Period.Week))
             {
                 return dataTime.Date.AddHours(15);
             }

@@ -198,6 +198,8 @@ namespace ChanAlert.Tests
             // 周线一根含整周成交额：主力净额 300 万占今天已成交 1 亿的 3%
             var s = MainBuildSignals.FundBuild(flow, Period.Week, now, 10.5, weeks, 1e8);
             Assert.Contains("占当日已成交约 3.0%", s.Detail);
+            // 下一分钟再次满足时是同一信号，不再提醒
+            Assert.Equal(MainBuildSignals.FundIdentity(s.Period, s.Time), MainBuildSignals.FundIdentity(s.Period, s.Time.AddMinutes(1)));
         }
 
         [Fact]
